@@ -126,8 +126,9 @@ public static class Plugin
                     // and a waiting UnloadForReload times out.
                     Unloaded.Set();
                 }
-                catch (Exception)
+                catch (Exception exception)
                 {
+                    Log.Error("Unload hooks", exception);
                 }
             }
         })

@@ -135,7 +135,7 @@ public static class PlayerFeatures
         if (DefenseBoost) player.statDefense.FinalMultiplier *= DefenseMult;
         if (GhostMode) ApplyGhost(player);
         ApplyVision(player);
-        AutoDodge.Steer(player);
+        Combat.AutoDodge.Steer(player);
     }
 
     private static void ApplyGhost(Player player)

@@ -478,7 +478,7 @@ public static class Ballistics
                     best = tick;
                 }
 
-                if (model.Blocked(from, next, fresh: tick <= 2))
+                if (model.Blocked(from, next, pointOnly: tick <= 2))
                 {
                     // Hitting a wall counts as failure only if the shot had not already come
                     // within tolerance.

@@ -220,7 +220,7 @@ namespace TerraSharp.UI
         {
             _eyes.Add(bounds);
             bool inspecting = WindowManager.Inspector.Open && WindowManager.Inspector.Target == player.whoAmI;
-            Widgets.Icon(GameTextures.Get(inspecting ? "InventoryTickOff" : "InventoryTickOn"), bounds, tint: Widgets.Hot(bounds) ? Widgets.Yellow : Color.White * 0.7f);
+            Widgets.Icon(GameTextures.Get(inspecting ? "InventoryTickOff" : "InventoryTickOn"), bounds, color: Widgets.Hot(bounds) ? Widgets.Yellow : Color.White * 0.7f);
             if (!Widgets.Hot(bounds)) return;
             Widgets.Tooltip = inspecting ? "Close inspect" : "Inspect";
             if (!Widgets.Click) return;
@@ -245,7 +245,7 @@ namespace TerraSharp.UI
             Render.Text(Widgets.SpriteBatch, text, new Vector2(right - width, y + 3), color, 0.65f);
             if (icon == null) return right - width;
             var bounds = new Rectangle(right - width - 12 - 2, y + 4, 12, 12);
-            Widgets.Icon(icon, bounds, frame, tint: color);
+            Widgets.Icon(icon, bounds, frame, color: color);
             if (tooltip != null && Widgets.Hot(new Rectangle(bounds.X, y + 2, right - bounds.X, IconSize))) Widgets.Tooltip = tooltip;
             return bounds.X;
         }
@@ -322,7 +322,7 @@ namespace TerraSharp.UI
         /// The first call for a player only requests a head and draws nothing; later calls draw the
         /// last prepared target, centred on `center` through a half-size origin.
         /// </summary>
-        public static void Draw(Player player, Vector2 center, float scale)
+        public static void Draw(Player player, Vector2 center, float scale = 1f)
         {
             var head = Instance._heads[player.whoAmI];
             head.UsePlayer(player);

@@ -79,7 +79,7 @@ public static class GameTextures {
     }
 
     /// <summary>The frame of a horizontal/vertical spritesheet at a given cell.</summary>
-    public static Rectangle Frame(Texture2D texture, int horizontalFrames, int verticalFrames, int x, int y) {
+    public static Rectangle Frame(Texture2D texture, int horizontalFrames, int verticalFrames, int x = 0, int y = 0) {
         // Integer division gives the cell size, so a 96 by 64 sheet with 3 by 2 frames yields 32
         // by 32 cells, and cell (2, 1) starts at (64, 32); both frame counts must be nonzero.
         int width = texture.Width / horizontalFrames;

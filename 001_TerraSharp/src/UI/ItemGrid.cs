@@ -78,6 +78,12 @@ public abstract class ItemGrid : GridBrowser
 
     private static int ItemCount => ItemLoader.ItemCount;
 
+    protected ItemGrid(string id, string title, Vector2 position)
+        : base(id, title, position, 532, 554, "Search items by name or ID", "items",
+            new IdIndex(() => ItemCount, Lang.GetItemNameValue), Categories(), Sorts)
+    {
+    }
+
     /// <summary>
     /// The result is ordered All, Weapons, then the Filters entries in table order, then Misc.
     /// </summary>

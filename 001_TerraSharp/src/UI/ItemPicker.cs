@@ -18,6 +18,11 @@ public sealed class ItemPicker : ItemGrid
 {
     private HashSet<int> _selected;
 
+    public ItemPicker(string id, string title, Vector2 position, HashSet<int> selected) : base(id, title, position)
+    {
+        _selected = selected;
+    }
+
     protected override void DrawContent(Rectangle body)
     {
         // The grid stops 40 pixels above the bottom of the body, leaving room for the 32-pixel

@@ -330,7 +330,7 @@ namespace TerraSharp.UI
             }
 
             Widgets.Icon(sheet, new Rectangle(bounds.X + 4, bounds.Y + 4, bounds.Width - 8, bounds.Height - 8),
-                source, tint: Color.White * 0.35f);
+                source, color: Color.White * 0.35f);
         }
     }
 }

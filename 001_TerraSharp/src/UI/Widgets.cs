@@ -285,7 +285,8 @@ namespace TerraSharp.UI
         /// Private SpriteBatch fields looked up by name. If either is not found, the
         /// null-conditional uses below skip that step.
         /// </summary>
-        private static readonly FieldInfo? InBeginEndPair = typeof(SpriteBatch).GetField("beginCalled", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo? InBeginEndPair = typeof(SpriteBatch).GetField("beginCalled", BindingFlags.Instance | BindingFlags.NonPublic)
+            ?? typeof(SpriteBatch).GetField("_beginCalled", BindingFlags.Instance | BindingFlags.NonPublic);   // MonoGame's name
         private static readonly FieldInfo? SpriteQueueCount = typeof(SpriteBatch).GetField("numSprites", BindingFlags.Instance | BindingFlags.NonPublic);
 
         /// <summary>
