@@ -26,6 +26,9 @@ public sealed class ILContext
     private static readonly Dictionary<string, ReflectionOpCode> _reflectionOpCodes = typeof(System.Reflection.Emit.OpCodes)
         .GetFields(BindingFlags.Public | BindingFlags.Static)
         .Select(field => (ReflectionOpCode)field.GetValue(null)).ToDictionary(code => code.Name);
+    // By value, because a few names differ (Cecil's ldelem.any and stelem.any are ldelem and stelem).
+    private static readonly Dictionary<short, ReflectionOpCode> _reflectionByValue = _reflectionOpCodes.Values
+        .ToDictionary(code => code.Value);
 
     private readonly ModuleDefinition _module = ModuleDefinition.CreateModule("MonoMod.ILContext", ModuleKind.Dll);
     private readonly Dictionary<MemberReference, MemberInfo> _members = new(ReferenceEqualityComparer.Instance);
@@ -135,7 +138,7 @@ public sealed class ILContext
         var result = new List<CodeInstruction>();
         foreach (var instruction in instructions)
         {
-            var opcode = _reflectionOpCodes[instruction.OpCode.Name];
+            var opcode = _reflectionByValue[instruction.OpCode.Value];
             object operand = instruction.Operand;
             switch (operand)
             {

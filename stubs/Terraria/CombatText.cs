@@ -6,7 +6,6 @@ namespace Terraria;
 public class CombatText
 {
     public static readonly Color DamagedFriendly = new(255, 80, 90);
-    public static readonly Color DamagedFriendlyCrit = new(255, 100, 30);
     public static readonly Color DamagedHostile = new(255, 160, 80);
     public static readonly Color DamagedHostileCrit = new(255, 100, 30);
     public static readonly Color HealLife = new(100, 255, 100);

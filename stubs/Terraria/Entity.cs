@@ -29,9 +29,5 @@ public abstract class Entity
         set => position = new Vector2(value.X - width * 0.5f, value.Y - height);
     }
 
-    public Vector2 Top => new(position.X + width * 0.5f, position.Y);
-
-    public Vector2 Size => new(width, height);
-
     public Rectangle Hitbox => new((int)position.X, (int)position.Y, width, height);
 }

@@ -66,16 +66,14 @@ public static class BuffLoader
 }
 
 /// <summary>A damage type; every class counts as Generic.</summary>
-public class DamageClass(string name)
+public class DamageClass
 {
-    public static readonly DamageClass Default = new("Default");
-    public static readonly DamageClass Generic = new("Generic");
-    public static readonly DamageClass Melee = new("Melee");
-    public static readonly DamageClass Ranged = new("Ranged");
-    public static readonly DamageClass Magic = new("Magic");
-    public static readonly DamageClass Summon = new("Summon");
-
-    public string Name { get; } = name;
+    public static readonly DamageClass Default = new();
+    public static readonly DamageClass Generic = new();
+    public static readonly DamageClass Melee = new();
+    public static readonly DamageClass Ranged = new();
+    public static readonly DamageClass Magic = new();
+    public static readonly DamageClass Summon = new();
 
     public bool CountsAsClass(DamageClass damageClass) =>
         damageClass == this || damageClass == Generic && this != Default;

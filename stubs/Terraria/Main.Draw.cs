@@ -295,7 +295,10 @@ public partial class Main
             for (int i = 0; i < grains; i++)
             {
                 var at = new Vector2(view.Left + random.Next(view.Width), view.Top + random.Next(view.Height));
-                Block(at, 3, 2, new Color(220, 190, 120) * 0.7f);
+                if (at.Y < WorldGen.Skyline((int)(at.X / 16f)) * 16)
+                {
+                    Block(at, 3, 2, new Color(220, 190, 120) * 0.7f);
+                }
             }
         }
     }

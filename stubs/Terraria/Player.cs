@@ -1105,13 +1105,13 @@ public partial class Player : Entity
             TryUsingDiggerCart();
         }
 
-        if (Main.MouseWorld is var mouse && !InTileRange((int)(mouse.X / 16f), (int)(mouse.Y / 16f), item))
+        int x = (int)(Main.MouseWorld.X / 16f);
+        int y = (int)(Main.MouseWorld.Y / 16f);
+        if (!InTileRange(x, y, item))
         {
             return;
         }
 
-        int x = (int)(Main.MouseWorld.X / 16f);
-        int y = (int)(Main.MouseWorld.Y / 16f);
         if (item.createTile >= 0 && !IsSolid(x, y) && !Hitbox.Intersects(new Rectangle(x * 16, y * 16, 16, 16)))
         {
             if (WorldGen.PlaceTile(x, y, item.createTile) && --item.stack <= 0)
@@ -1125,7 +1125,7 @@ public partial class Player : Entity
         }
     }
 
-    public bool InTileRange(int x, int y, Item item) =>
+    private bool InTileRange(int x, int y, Item item) =>
         position.X / 16f - tileRangeX - item.tileBoost <= x
         && (position.X + width) / 16f + tileRangeX + item.tileBoost - 1f >= x
         && position.Y / 16f - tileRangeY - item.tileBoost <= y

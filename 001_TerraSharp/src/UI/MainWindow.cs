@@ -38,7 +38,7 @@ public sealed class MainWindow : Window
     /// </summary>
     private int _x, _y, _width;
 
-    public MainWindow() : base("menu", "TerraSharp", new Vector2(240, 80), 420, 620) { }
+    public MainWindow() : base("menu", "TerraSharp", new Vector2(200, 80), 420, 620) { }
 
     private static bool InWorld => !Main.gameMenu;
 
@@ -137,6 +137,7 @@ public sealed class MainWindow : Window
 
     private void DrawWorld()
     {
+        Caption("Time");
         Toggle("Freeze Time", ref Settings.FreezeTime);
         // Day runs 54000 ticks from 4:30 and night 32400 from 19:30, so noon is 27000 into the day
         // and midnight 16200 into the night.
@@ -303,7 +304,7 @@ public sealed class MainWindow : Window
         var bounds = new Rectangle(row.Right - SideButtonWidth, row.Y, SideButtonWidth, row.Height);
         bool clicked = Widgets.Button(bounds, button, open, 0.75f);
         if (badge is int count)
-            Widgets.Badge(bounds.Right - 6, bounds.Y + 2, count.ToString());
+            Widgets.Badge(bounds.Right - 10, bounds.Y + 2, count.ToString());
         return clicked;
     }
 
