@@ -334,7 +334,8 @@ public sealed class MainWindow : Window
     /// <summary>
     /// A damage-number toggle, then a hue bar that shows the colour gradient and the chosen
     /// colour in its label. The colour is written only when the bar moves, so a colour the bar
-    /// cannot show (a grey) survives until then.
+    /// cannot show (a grey) survives until then. Right-click puts the default colour itself back,
+    /// not just its hue, since the defaults are not fully saturated.
     /// </summary>
     private void Hue(string id, string label, ref bool enabled, ref Color color, Color fallback)
     {
@@ -343,7 +344,9 @@ public sealed class MainWindow : Window
         Label(id, row, "Colour", new Color(color.R, color.G, color.B));
         float hue = HueOf(color);
         float moved = Widgets.ValueBar(id, row, hue, 0f, 1f, HueOf(fallback), FromHue);
-        if (moved != hue)
+        if (Widgets.Hot(row) && Widgets.RightClick)
+            color = fallback;
+        else if (moved != hue)
             color = FromHue(moved);
     }
 
