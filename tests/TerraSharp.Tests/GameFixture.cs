@@ -10,6 +10,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using Microsoft.Xna.Framework;
 using TerraSharp.Core;
+using TerraSharp.UI;
 using Terraria;
 using Xunit;
 
@@ -29,7 +30,7 @@ public sealed class GameFixture : IDisposable
     private readonly ManualResetEventSlim _started = new();
     private readonly Thread _thread;
     private Exception _startError;
-    private long _frame;
+    private long _frame, _draws;
 
     public Main Game { get; private set; }
     public string SavePath { get; } = Directory.CreateTempSubdirectory("terrasharp-tests").FullName;
@@ -94,6 +95,46 @@ public sealed class GameFixture : IDisposable
         }
     }
 
+    /// <summary>
+    /// Waits for <paramref name="count"/> more draws: the camera is placed and the windows read the
+    /// mouse when the game draws, and a slow loop runs several updates per draw.
+    /// </summary>
+    public long DrawCount => Interlocked.Read(ref _draws);
+
+    public void Draws(int count)
+    {
+        long target = Interlocked.Read(ref _draws) + count;
+        for (int i = 0; i < 300 && Interlocked.Read(ref _draws) < target; i++)
+            Frames(1);
+    }
+
+    /// <summary>
+    /// Presses and releases the left button at a window point, with Shift held if asked, waiting
+    /// until a draw of the windows has seen each step.
+    /// </summary>
+    public void Press(int x, int y, bool shift = false)
+    {
+        Xdotool($"mousemove --window {{0}} {x} {y}");
+        if (shift)
+            Xdotool("keydown shift");
+        Until(() => Widgets.Mouse == new Point(x, y) && !Widgets.Down);
+        Xdotool("mousedown 1");
+        Until(() => Widgets.Down);
+        Xdotool("mouseup 1");
+        if (shift)
+            Xdotool("keyup shift");
+        Until(() => !Widgets.Down);
+        Draws(1);
+    }
+
+    /// <summary>Runs frames until the condition holds on the game thread, at most the given count.</summary>
+    public bool Until(Func<bool> condition, int frames = 300)
+    {
+        for (int i = 0; i < frames && !Run(condition); i++)
+            Frames(1);
+        return Run(condition);
+    }
+
     /// <summary>Runs xdotool with {0} standing for the game's window, e.g. "mousemove --window {0} 10 20".</summary>
     public string Xdotool(string arguments)
     {
@@ -117,15 +158,19 @@ public sealed class GameFixture : IDisposable
         catch (Exception) { }
     }
 
-    /// <summary>Runs queued test work on the game thread once per update of the loop.</summary>
-    private sealed class Pump(GameFixture fixture) : GameComponent(fixture.Game)
+    /// <summary>Runs queued test work on the game thread once per update of the loop, and counts draws.</summary>
+    private sealed class Pump(GameFixture fixture) : DrawableGameComponent(fixture.Game)
     {
+        public override void Draw(GameTime gameTime) => Interlocked.Increment(ref fixture._draws);
+
         public override void Update(GameTime gameTime)
         {
+            // Counted first, so a Frames call made after a Run waits for whole updates that
+            // follow the Run's work.
+            Interlocked.Increment(ref fixture._frame);
             fixture._started.Set();
             while (fixture._work.TryTake(out Action action))
                 action();
-            Interlocked.Increment(ref fixture._frame);
         }
     }
 }

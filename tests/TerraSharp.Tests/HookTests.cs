@@ -63,46 +63,16 @@ public class HookTests(GameFixture game)
     private void Key(string key)
     {
         game.Xdotool("keydown --window {0} " + key);
-        Draws(2);
+        game.Draws(2);
         game.Xdotool("keyup --window {0} " + key);
-        Draws(2);
-    }
-
-    /// <summary>Counts the loop's draws: a slow loop runs several updates per draw.</summary>
-    private sealed class DrawCounter(Game host) : DrawableGameComponent(host)
-    {
-        public static int Count;
-
-        public override void Draw(GameTime gameTime) => Interlocked.Increment(ref Count);
-    }
-
-    /// <summary>Waits for more draws, which place the camera and find the window under the mouse.</summary>
-    private void Draws(int count)
-    {
-        game.Run(() =>
-        {
-            if (!game.Game.Components.OfType<DrawCounter>().Any())
-                game.Game.Components.Add(new DrawCounter(game.Game));
-        });
-        int target = Volatile.Read(ref DrawCounter.Count) + count;
-        for (int i = 0; i < 300 && Volatile.Read(ref DrawCounter.Count) < target; i++)
-            game.Frames(1);
+        game.Draws(2);
     }
 
     private void Point(int x, int y)
     {
         game.Xdotool($"mousemove --window {{0}} {x} {y}");
         game.Frames(1);
-        Draws(2);
-    }
-
-    private void Press(int x, int y)
-    {
-        Point(x, y);
-        game.Xdotool("mousedown 1");
-        Draws(2);
-        game.Xdotool("mouseup 1");
-        Draws(2);
+        game.Draws(2);
     }
 
     [Fact]
@@ -160,6 +130,7 @@ public class HookTests(GameFixture game)
                 npc = NPC.NewNPC(null, 100 * 16, 20 * 16, NPCID.BlueSlime);
                 Main.npc[npc].lifeMax = Main.npc[npc].life = 10000;
             });
+            game.Frames(1);
             var start = game.Run(() =>
             {
                 (Main.time, Main.dayTime, map) = (1000, true, Main.Map);
@@ -251,7 +222,7 @@ public class HookTests(GameFixture game)
             Point(WorldX, WorldY);
             game.Frames(4);
             Assert.Equal(0f, game.Run(() => Ballistics.LastShootSpeed));
-            Press(WorldX, WorldY);
+            game.Press(WorldX, WorldY);
             game.Run(() =>
             {
                 Assert.Equal(7.25f, Ballistics.LastShootSpeed);
@@ -260,7 +231,7 @@ public class HookTests(GameFixture game)
                 Ready(140, ItemID.WoodFishingPole);
                 Settings.AutoFish = true;
             });
-            Press(900, 250);
+            game.Press(900, 250);
             Point(150, 750);
             game.Run(() =>
             {
@@ -289,7 +260,7 @@ public class HookTests(GameFixture game)
         int draws = 0, frames = 0;
         Hook windows = null;
         bool open = game.Run(() => WindowManager.Menu.Open);
-        Draws(1);
+        game.Draws(1);
         try
         {
             Rectangle menu = game.Run(() =>
@@ -298,19 +269,19 @@ public class HookTests(GameFixture game)
                 WindowManager.Show(WindowManager.Menu);
                 windows = new Hook(typeof(WindowManager).GetMethod(nameof(WindowManager.Draw)),
                     (Action<Action<SpriteBatch>, SpriteBatch>)((original, batch) => { draws++; original(batch); }));
-                frames = DrawCounter.Count;
+                frames = (int)game.DrawCount;
                 return WindowManager.Menu.Bounds;
             });
-            Draws(5);
+            game.Draws(5);
             game.Run(() =>
             {
                 windows.Dispose();
-                Assert.Equal(DrawCounter.Count - frames, draws);
+                Assert.Equal((int)game.DrawCount - frames, draws);
                 Assert.True(draws >= 5);
             });
-            Press(menu.X + 100, menu.Y + 20);
+            game.Press(menu.X + 100, menu.Y + 20);
             Assert.Equal(99, game.Run(() => Main.LocalPlayer.inventory[54].stack));
-            Press(WorldX, WorldY);
+            game.Press(WorldX, WorldY);
             Assert.True(game.Run(() => Main.LocalPlayer.inventory[54].stack) < 99);
         }
         finally

@@ -533,7 +533,7 @@ public class PlayerFeatureTests(GameFixture game)
                 Settings.BuffMinutes = 2f;
             });
             game.Frames(3);
-            Click(704, 428);
+            game.Press(704, 428);
             game.Run(() =>
             {
                 Player player = Main.LocalPlayer;
@@ -542,7 +542,7 @@ public class PlayerFeatureTests(GameFixture game)
                 Assert.True(player.lavaImmune);
                 player.AddBuff(BuffID.Ironskin, 600);
             });
-            Click(690, 256);   // the first tile of the active strip
+            game.Press(690, 256);   // the first tile of the active strip
             game.Run(() =>
             {
                 Assert.Equal(BuffID.Ironskin, Main.LocalPlayer.buffType[0]);
@@ -560,16 +560,5 @@ public class PlayerFeatureTests(GameFixture game)
             });
             Off();
         }
-    }
-
-    /// <summary>Presses and releases the left button at a window point, a few frames apart so the widgets see both.</summary>
-    private void Click(int x, int y)
-    {
-        game.Xdotool($"mousemove --window {{0}} {x} {y}");
-        game.Frames(3);
-        game.Xdotool("mousedown 1");
-        game.Frames(4);
-        game.Xdotool("mouseup 1");
-        game.Frames(3);
     }
 }

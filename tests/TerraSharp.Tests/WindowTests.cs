@@ -38,46 +38,9 @@ public sealed class WindowTests(GameFixture game)
             new Hook(typeof(GameTextures).GetMethod(nameof(GameTextures.Get), [typeof(string), typeof(int)]),
                 (Func<Func<string, int, Texture2D>, string, int, Texture2D>)((orig, name, index) => { if (name == "Buff") buffs.Add(index); return orig(name, index); })),
         });
-        Draws(2);
+        game.Draws(2);
         game.Run(() => { foreach (var hook in hooks) hook.Dispose(); });
         return game.Run(() => (texts.ToList(), items.ToList(), buffs.ToList()));
-    }
-
-    /// <summary>Counts the game's draws; after a slow frame the loop catches up with updates alone.</summary>
-    private sealed class DrawCounter(Game host) : DrawableGameComponent(host)
-    {
-        public static DrawCounter Instance;
-        public int Count;
-
-        public override void Draw(GameTime gameTime) => Count++;
-    }
-
-    private void Draws(int count)
-    {
-        int target = game.Run(() =>
-        {
-            if (DrawCounter.Instance == null) game.Game.Components.Add(DrawCounter.Instance = new DrawCounter(game.Game));
-            return DrawCounter.Instance.Count + count;
-        });
-        for (int i = 0; i < 300 && game.Run(() => DrawCounter.Instance.Count) < target; i++) game.Frames(1);
-    }
-
-    private void Press(int x, int y)
-    {
-        // The windows read the mouse when they are drawn, and after a slow frame the loop may run
-        // several updates without a draw: wait until a draw has seen each step.
-        game.Xdotool($"mousemove --window {{0}} {x} {y}");
-        Until(() => Widgets.Mouse == new Point(x, y) && !Widgets.Down);
-        game.Xdotool("mousedown 1");
-        Until(() => Widgets.Down);
-        game.Xdotool("mouseup 1");
-        Until(() => !Widgets.Down);
-        Draws(1);
-    }
-
-    private void Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 300 && !game.Run(condition); i++) game.Frames(1);
     }
 
     private void Ground(Player player, int tileX)
@@ -130,8 +93,8 @@ public sealed class WindowTests(GameFixture game)
                 WindowManager.StatsSetup.ShowBeside(new Rectangle(680, 100, 12, 30));
             });
             game.Frames(2);
-            Press(800, 100 + 50 + 26 + 14);
-            Press(800, 100 + 50 + 66 + 6 * 30 + 14);
+            game.Press(800, 100 + 50 + 26 + 14);
+            game.Press(800, 100 + 50 + 66 + 6 * 30 + 14);
             Assert.Equal((false, StatLine.Dps | StatLine.Deaths), game.Run(() => (Settings.StatIcons, Settings.StatLines)));
             var drawn = Drawn();
             Assert.Contains("Deaths", drawn.Texts);
@@ -141,7 +104,7 @@ public sealed class WindowTests(GameFixture game)
             game.Run(() => Main.LocalPlayer.KillMe());
             game.Frames(2);
             Assert.Equal(1, game.Run(() => Stats.Deaths));
-            Press(800, 100 + 612);
+            game.Press(800, 100 + 612);
             Assert.Equal(0, game.Run(() => Stats.Deaths));
         }
         finally
@@ -205,7 +168,7 @@ public sealed class WindowTests(GameFixture game)
 
             // Row 1 (Teammate 1): Teleport, Spectate and Inspect buttons. The camera follows the
             // teammate 40 tiles away, then the teleport puts the local player at its feet.
-            Press(1068, 302);
+            game.Press(1068, 302);
             Assert.Equal(1, game.Run(() => Spectate.Target));
             game.Frames(2);
             var (toMate, toSelf) = game.Run(() =>
@@ -215,17 +178,17 @@ public sealed class WindowTests(GameFixture game)
             });
             Assert.True(toMate < 16 && toSelf > 300, $"{toMate} {toSelf}");
             // (The teammate keeps walking after the jump, so a little slack.)
-            Press(978, 302);
+            game.Press(978, 302);
             Assert.InRange(game.Run(() => Vector2.Distance(Main.LocalPlayer.Bottom, Main.player[1].Bottom)), 0, 64);
 
-            Press(1158, 302);
+            game.Press(1158, 302);
             Assert.Equal((true, 1), game.Run(() => (WindowManager.Inspector.Open, WindowManager.Inspector.Target)));
             game.Run(() => WindowManager.Inspector.Pos = new Vector2(700, 170));
-            Press(784, 235);
+            game.Press(784, 235);
             Assert.Contains(ItemID.CopperHelmet, Drawn().Items);
-            Press(934, 235);
+            game.Press(934, 235);
             Assert.Contains(ItemID.IronBroadsword, Drawn().Items);
-            Press(1084, 235);
+            game.Press(1084, 235);
             Assert.Contains(BuffID.Swiftness, Drawn().Buffs);
 
             // Party frames: both teammates, a debuff adding a row (potion sickness has its own icon).
@@ -267,26 +230,26 @@ public sealed class WindowTests(GameFixture game)
             game.Run(() => { WindowManager.HideAll(); items.Pos = new Vector2(660, 140); WindowManager.Show(items); });
             game.Frames(2);
             // body (672, 190): search field, toolbar at +42, tabs at +76, subtabs at +114.
-            Press(872, 208);
+            game.Press(872, 208);
             game.Xdotool("type --delay 30 Heal");
-            Draws(2);
+            game.Draws(2);
             // The name starting with the text comes before the one containing it, though its id is higher.
             Assert.Equal([ItemID.HealingPotion, ItemID.LesserHealingPotion], Grid(items));
             game.Xdotool("key --delay 30 BackSpace BackSpace BackSpace BackSpace");
             game.Xdotool($"type --delay 30 {ItemID.LesserHealingPotion}");
-            Draws(2);
+            game.Draws(2);
             Assert.Equal(ItemID.LesserHealingPotion, Grid(items)[0]);
             game.Xdotool("key --delay 30 BackSpace BackSpace BackSpace BackSpace");
-            Draws(2);
+            game.Draws(2);
 
             // Weapons, then Ranged: the bow and the musket, by id; sorted by value the musket leads.
-            Press(672 + 69, 190 + 76 + 16);
+            game.Press(672 + 69, 190 + 76 + 16);
             Assert.Contains(ItemID.AmethystStaff, Grid(items));
             Assert.DoesNotContain(ItemID.Gel, Grid(items));
-            Press(672 + 174, 190 + 114 + 12);
+            game.Press(672 + 174, 190 + 114 + 12);
             Assert.Equal([ItemID.WoodenBow, ItemID.Musket], Grid(items));
-            Press(672 + 75, 190 + 42 + 14);
-            Press(672 + 60, 190 + 76 + 3 * 26 + 13);
+            game.Press(672 + 75, 190 + 42 + 14);
+            game.Press(672 + 60, 190 + 76 + 3 * 26 + 13);
             Assert.Equal([ItemID.Musket, ItemID.WoodenBow], Grid(items));
         }
         finally

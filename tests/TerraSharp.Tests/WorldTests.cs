@@ -51,27 +51,6 @@ public sealed class WorldTests(GameFixture game)
 
     private int Npcs(int type) => game.Run(() => Main.npc.Count(n => n.active && n.type == type));
 
-    /// <summary>Presses a mouse button at window coordinates long enough for the loop to see it.</summary>
-    private void Press(int x, int y, bool shift = false)
-    {
-        // The windows read the mouse when they are drawn, and after a slow frame the loop may run
-        // several updates without a draw: wait until a draw has seen each step.
-        game.Xdotool($"mousemove --window {{0}} {x} {y}");
-        if (shift) game.Xdotool("keydown shift");
-        Until(() => Widgets.Mouse == new Point(x, y) && !Widgets.Down);
-        game.Xdotool("mousedown 1");
-        Until(() => Widgets.Down);
-        game.Xdotool("mouseup 1");
-        if (shift) game.Xdotool("keyup shift");
-        Until(() => !Widgets.Down);
-        game.Frames(1);
-    }
-
-    private void Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 300 && !game.Run(condition); i++) game.Frames(1);
-    }
-
     [Fact]
     public void FreezeTimeHoldsTheClockAndASetTimeAndLeavingReleasesIt()
     {
@@ -192,24 +171,26 @@ public sealed class WorldTests(GameFixture game)
         NpcBrowser window = WindowManager.Npcs;
         try
         {
+            // No natural spawns while NPCs are counted.
+            game.Run(() => (Settings.SpawnRateBoost, Settings.SpawnRateMult) = (true, 0f));
             Ground();
             Vector2 ahead = game.Run(() => new Vector2(Main.LocalPlayer.Center.X + 160, Main.LocalPlayer.Bottom.Y));
             game.Run(() => { window.Pos = new Vector2(660, 140); WindowManager.Show(window); });
             game.Frames(2);
             // The first slot (no query, All, by id) is the Blue Slime.
-            Press(660 + 44, 140 + 196);
+            game.Press(660 + 44, 140 + 196);
             NPC slime = game.Run(() => Main.npc.Single(n => n.active));
             Assert.Equal(NPCID.BlueSlime, slime.type);
             Assert.InRange(Vector2.Distance(game.Run(() => slime.Bottom), ahead), 0, 40);
 
-            Press(660 + 44, 140 + 196, shift: true);
+            game.Press(660 + 44, 140 + 196, shift: true);
             Assert.Equal(11, Npcs(NPCID.BlueSlime));
 
             // A multiplayer client lists only the types the server accepts and sends one request.
             Ground();
             int sent = game.Run(() => { Main.netMode = NetmodeID.MultiplayerClient; return NetMessage.Sent.Count; });
             game.Frames(2);
-            Press(660 + 44, 140 + 196, shift: true);
+            game.Press(660 + 44, 140 + 196, shift: true);
             var messages = game.Run(() => NetMessage.Sent.Skip(sent).ToList());
             Assert.Equal((61, 0, (float)NPCID.EyeofCthulhu), (messages.Single().MsgType, messages[0].Number, messages[0].Number2));
             Assert.Equal(0, game.Run(() => Main.npc.Count(n => n.active)));
@@ -219,7 +200,7 @@ public sealed class WorldTests(GameFixture game)
         }
         finally
         {
-            game.Run(() => { Main.netMode = 0; WindowManager.Hide(window); });
+            game.Run(() => { Main.netMode = 0; WindowManager.Hide(window); (Settings.SpawnRateBoost, Settings.SpawnRateMult) = (false, 2f); });
             Ground();
         }
     }
