@@ -1,5 +1,5 @@
 // Part of the host stand-in (stubs/Terraria): the small content table (items, NPCs, projectiles,
-// buffs, mounts) and the names the game shows for them.
+// buffs, mounts, Example Mod's content after the vanilla ids) and the names the game shows for them.
 using Terraria.ID;
 using Terraria.Localization;
 using Terraria.ModLoader;
@@ -131,6 +131,9 @@ internal static class ContentData
         [ItemID.ShadowOrb] = ("Shadow Orb", i => Summoner(i, BuffID.ShadowOrb, mount: -1)),
         [ItemID.SlimySaddle] = ("Slimy Saddle", i => Summoner(i, 0, mount: MountID.Slime)),
         [ItemID.Minecart] = ("Minecart", i => Summoner(i, 0, mount: MountID.Minecart)),
+        [ExampleMod.EmberBlade] = ("Ember Blade", i => { Sword(i, damage: 16, knockBack: 5f, use: 22, value: 5400); i.rare = ItemRarityID.Orange; }),
+        [ExampleMod.MossGel] = ("Moss Gel", i => Material(i, value: 20, stack: 9999)),
+        [ExampleMod.GlowTonic] = ("Glow Tonic", i => Buff(i, ExampleMod.Glowing, 18000)),
     };
 
     public static readonly Dictionary<int, NpcData> Npcs = new()
@@ -147,6 +150,7 @@ internal static class ContentData
         [NPCID.Bunny] = new("Bunny", 18, 20, 5, 0, 0, 1f, 7, 7, 0) { Critter = true, Catchable = true },
         [NPCID.Bird] = new("Bird", 14, 14, 5, 0, 0, 1f, 7, 5, 0) { Critter = true, Catchable = true },
         [NPCID.Guide] = new("Guide", 18, 40, 250, 10, 15, 0.5f, 7, 26, 0) { Town = true },
+        [ExampleMod.MossSlime] = new("Moss Slime", 24, 18, 40, 12, 4, 0.9f, 1, 2, 50) { Drops = [(ExampleMod.MossGel, 1, 3)] },
     };
 
     public static readonly Dictionary<int, ProjectileData> Projectiles = new()
@@ -184,12 +188,13 @@ internal static class ContentData
         [BuffID.ManaSickness] = new("Mana Sickness", "Magic damage reduced") { Debuff = true },
         [BuffID.MinecartLeft] = new("Minecart", "Riding in a minecart") { NoTimeDisplay = true },
         [BuffID.SlimeMount] = new("Slimy Saddle", "Riding a slime") { NoTimeDisplay = true },
+        [ExampleMod.Glowing] = new("Glowing", "Emitting a soft green light"),
     };
 
     public static readonly string[] Interface = MakeInterface();
 
     public static T[] NpcSet<T>(int count, Func<NpcData, T> pick) => Set(count, Npcs, pick);
-    public static bool[] BuffSet(Func<BuffData, bool> pick) => Set(BuffID.Count, Buffs, pick);
+    public static bool[] BuffSet(Func<BuffData, bool> pick) => Set(BuffLoader.BuffCount, Buffs, pick);
     public static bool[] ProjectileSet(Func<ProjectileData, bool> pick) => Set(ProjectileID.Count, Projectiles, pick);
 
     public static bool[] MountSet(Func<Mount.MountData, bool> pick)

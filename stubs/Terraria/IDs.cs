@@ -1,5 +1,7 @@
 // Part of the host stand-in (stubs/Terraria): the content ID tables. Numbers the plug-in names are
 // the game's; the rest is a small invented table.
+using Terraria.ModLoader;
+
 namespace Terraria.ID;
 
 public static class ItemID
@@ -73,8 +75,8 @@ public static class NPCID
     public static class Sets
     {
         /// <summary>Enemies a multiplayer client may ask the server to summon.</summary>
-        public static bool[] MPAllowedEnemies = ContentData.NpcSet(Count, data => data.Boss);
-        public static bool[] CountsAsCritter = ContentData.NpcSet(Count, data => data.Critter);
+        public static bool[] MPAllowedEnemies = ContentData.NpcSet(NPCLoader.NPCCount, data => data.Boss);
+        public static bool[] CountsAsCritter = ContentData.NpcSet(NPCLoader.NPCCount, data => data.Critter);
     }
 }
 

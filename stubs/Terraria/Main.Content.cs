@@ -1,6 +1,7 @@
 // Part of the host stand-in (stubs/Terraria): the entity and content members of Main.
 using Microsoft.Xna.Framework;
 using Terraria.ID;
+using Terraria.ModLoader;
 
 namespace Terraria;
 
@@ -36,8 +37,8 @@ public partial class Main
     /// <summary>The game's own "auto reuse every item" option.</summary>
     public static bool SettingsEnabled_AutoReuseAllItems;
 
-    public static int[] npcFrameCount = ContentData.NpcSet(NPCID.Count, data => data.Frames);
-    public static bool[] npcCatchable = ContentData.NpcSet(NPCID.Count, data => data.Catchable);
+    public static int[] npcFrameCount = ContentData.NpcSet(NPCLoader.NPCCount, data => data.Frames);
+    public static bool[] npcCatchable = ContentData.NpcSet(NPCLoader.NPCCount, data => data.Catchable);
     public static bool[] debuff = ContentData.BuffSet(data => data.Debuff);
     public static bool[] buffNoTimeDisplay = ContentData.BuffSet(data => data.NoTimeDisplay);
     public static bool[] vanityPet = ContentData.BuffSet(data => data.VanityPet);

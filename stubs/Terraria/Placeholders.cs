@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using ReLogic.Content;
 using Terraria.GameContent;
-using Terraria.ID;
 using Terraria.ModLoader;
 
 namespace Terraria;
@@ -104,14 +103,14 @@ internal static class Placeholders
         TextureAssets.InventoryTickOff = Named("InventoryTickOff", Solid(device, 14, 14, new Color(130, 130, 130)));
         TextureAssets.InventoryTickOn = Named("InventoryTickOn", Solid(device, 14, 14, new Color(90, 220, 90)));
 
-        TextureAssets.Buff = new Asset<Texture2D>[Math.Max(BuffID.Count, BuffLoader.BuffCount)];
+        TextureAssets.Buff = new Asset<Texture2D>[BuffLoader.BuffCount];
         for (int i = 1; i < TextureAssets.Buff.Length; i++)
         {
             TextureAssets.Buff[i] = Named("Buff_" + i, Frame(device, 32, 32, ColorOf(i * 5 + 3), Color.Black, 2));
         }
 
-        TextureAssets.Item = new Asset<Texture2D>[Math.Max(ItemID.Count, ItemLoader.ItemCount)];
-        TextureAssets.Npc = new Asset<Texture2D>[Math.Max(NPCID.Count, NPCLoader.NPCCount)];
+        TextureAssets.Item = new Asset<Texture2D>[ItemLoader.ItemCount];
+        TextureAssets.Npc = new Asset<Texture2D>[NPCLoader.NPCCount];
         TextureAssets.Extra = new Asset<Texture2D>[60];
         TextureAssets.Extra[54] = Named("Extra_54", Grid(device, 34, 3, 4, 54));
         TextureAssets.Extra[58] = Named("Extra_58", Grid(device, 22, 3, 2, 58));

@@ -96,7 +96,7 @@ public partial class Player : Entity
     public bool biomeSight;
     public bool sonarPotion;
     public int aggro;
-    public bool[] npcTypeNoAggro = new bool[NPCID.Count];
+    public bool[] npcTypeNoAggro = new bool[NPCLoader.NPCCount];
 
     public float gravDir = 1f;
     public int forcedGravity;
@@ -400,6 +400,7 @@ public partial class Player : Entity
                     break;
                 case BuffID.Shine:
                 case BuffID.ShadowOrb:
+                case ExampleMod.Glowing:
                     Lighting.AddLight((int)(Center.X / 16f), (int)(Center.Y / 16f), 0.8f, 0.95f, 1f);
                     break;
                 case BuffID.Poisoned:
@@ -839,7 +840,7 @@ public partial class Player : Entity
 
     public void AddBuff(int type, int timeToAdd, bool quiet = true)
     {
-        if (type <= 0 || type >= BuffID.Count)
+        if (type <= 0 || type >= BuffLoader.BuffCount)
         {
             return;
         }

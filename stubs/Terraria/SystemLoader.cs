@@ -1,5 +1,5 @@
 // Part of the host stand-in (stubs/Terraria): a plain MonoGame game in place of the modded host.
-// This file holds SystemLoader's interface-layer hook point (no mods are loaded, so its body is empty).
+// This file holds SystemLoader's interface-layer hook point (no loaded mod hooks it, so its body is empty).
 using Terraria.UI;
 
 namespace Terraria.ModLoader;

@@ -131,10 +131,13 @@ public sealed class MenuTests : IDisposable
     public void SlotClickInTheItemBrowserGivesAFullStackAndShiftClickOne()
     {
         Show(WindowManager.Items);
-        // Back to the grid's first view, which other tests may have left: Sort by ID (the first
-        // entry of the menu under the Sort button), then the All tab.
+        // Back to the grid's first view, which other tests may have left: All mods and Sort by ID
+        // (the first entries of the menus under the mod button and the Sort button right of it),
+        // then the All tab.
         Click(Body(75, 42 + 14));
         Click(Body(60, 76 + 13));
+        Click(Body(196 + 75, 42 + 14));
+        Click(Body(196 + 60, 76 + 13));
         Click(Body(15, 76 + 16));
         Item[] saved = game.Run(() => Main.LocalPlayer.inventory.Select(item => item.Clone()).ToArray());
         try

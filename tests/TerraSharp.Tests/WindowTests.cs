@@ -11,6 +11,7 @@ using System.Reflection;
 using Terraria;
 using Terraria.DataStructures;
 using Terraria.ID;
+using Terraria.ModLoader;
 using TerraSharp.Core;
 using TerraSharp.Features;
 using TerraSharp.UI;
@@ -242,15 +243,28 @@ public sealed class WindowTests(GameFixture game)
             game.Xdotool("key --delay 30 BackSpace BackSpace BackSpace BackSpace");
             game.Draws(2);
 
-            // Weapons, then Ranged: the bow and the musket, by id; sorted by value the musket leads.
+            // Weapons, then Ranged: the bow and the musket, by id; sorted by value (the Sort button
+            // follows the 190 px mod button) the musket leads.
             game.Press(672 + 69, 190 + 76 + 16);
             Assert.Contains(ItemID.AmethystStaff, Grid(items));
             Assert.DoesNotContain(ItemID.Gel, Grid(items));
             game.Press(672 + 174, 190 + 114 + 12);
             Assert.Equal([ItemID.WoodenBow, ItemID.Musket], Grid(items));
-            game.Press(672 + 75, 190 + 42 + 14);
-            game.Press(672 + 60, 190 + 76 + 3 * 26 + 13);
+            game.Press(672 + 196 + 75, 190 + 42 + 14);
+            game.Press(672 + 196 + 60, 190 + 76 + 3 * 26 + 13);
             Assert.Equal([ItemID.Musket, ItemID.WoodenBow], Grid(items));
+
+            // All tab, then the mod filter's third row (All mods, Terraria, Example Mod): only that
+            // mod's items; its first row brings the rest back.
+            int[] modded = game.Run(() => Enumerable.Range(1, ItemLoader.ItemCount - 1)
+                .Where(id => ItemLoader.GetItem(id)?.Mod.DisplayNameClean == "Example Mod").ToArray());
+            game.Press(672 + 15, 190 + 76 + 16);
+            game.Press(672 + 75, 190 + 42 + 14);
+            game.Press(672 + 60, 190 + 76 + 2 * 26 + 13);
+            Assert.Equal(modded, Grid(items).Order());
+            game.Press(672 + 75, 190 + 42 + 14);
+            game.Press(672 + 60, 190 + 76 + 13);
+            Assert.Superset(modded.Append(ItemID.Musket).ToHashSet(), Grid(items).ToHashSet());
         }
         finally
         {
