@@ -11,7 +11,6 @@ namespace MonoMod.Cil;
 
 public enum MoveType
 {
-    Before,
     AfterLabel,
     After
 }
@@ -74,7 +73,7 @@ public sealed class ILCursor
     }
 
     /// <summary>
-    /// Searches from the cursor (past a match found with Before or AfterLabel) for consecutive
+    /// Searches from the cursor (past a match found with AfterLabel) for consecutive
     /// instructions matching the predicates, and moves before or after them.
     /// </summary>
     public bool TryGotoNext(MoveType moveType, params Func<Instruction, bool>[] predicates)

@@ -8,7 +8,6 @@ namespace ReLogic.Content;
 
 public enum AssetRequestMode
 {
-    DoNotLoad,
     AsyncLoad,
     ImmediateLoad,
 }
@@ -25,8 +24,6 @@ public sealed class Asset<T> where T : class
     public string Name { get; }
 
     public T Value { get; }
-
-    public bool IsLoaded => Value != null;
 }
 
 /// <summary>Content by path. Only textures exist, as placeholders sized for the frames the callers cut.</summary>

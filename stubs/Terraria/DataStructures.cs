@@ -7,20 +7,18 @@ namespace Terraria.DataStructures;
 /// <summary>Says what caused an entity to be created.</summary>
 public interface IEntitySource
 {
-    string Context { get; }
 }
 
-public class EntitySource_DebugCommand(string context) : IEntitySource
+public class EntitySource_DebugCommand : IEntitySource
 {
-    public string Context { get; } = context;
+    public EntitySource_DebugCommand(string context)
+    {
+    }
 }
 
 /// <summary>An item given to a player, as by a reward or a cheat.</summary>
-public class EntitySource_Gift(Entity entity, string context = null) : IEntitySource
+public class EntitySource_Gift : IEntitySource
 {
-    public Entity Entity { get; } = entity;
-
-    public string Context { get; } = context;
 }
 
 /// <summary>One sprite draw, kept as data so a shader can be chosen before it is drawn.</summary>

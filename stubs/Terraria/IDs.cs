@@ -146,7 +146,6 @@ public static class SoundID
     public const int MenuTick = 12;
     public const int Coins = 18;
     public const int Splash = 19;
-    public const int Drown = 23;
 }
 
 public static class AmmoID
@@ -161,10 +160,6 @@ public static class ItemRarityID
 {
     public const int Master = -13;
     public const int Expert = -12;
-    public const int Quest = -11;
-    public const int Gray = -1;
-    public const int White = 0;
-    public const int Blue = 1;
     public const int Green = 2;
     public const int Orange = 3;
     public const int LightRed = 4;
@@ -174,7 +169,6 @@ public static class NetmodeID
 {
     public const int SinglePlayer = 0;
     public const int MultiplayerClient = 1;
-    public const int Server = 2;
 }
 
 /// <summary>One default-initialised instance per content type, for reading stats without spawning.</summary>

@@ -38,7 +38,6 @@ public partial class Player : Entity
     public struct CompositeArmData
     {
         public bool enabled;
-        public float rotation;
     }
 
     /// <summary>The personal storage (piggy bank).</summary>
@@ -1443,7 +1442,7 @@ public partial class Player : Entity
 
     public bool IsItemSlotUnlockedAndUsable(int slot) => slot < 8 || slot == 8 && Main.expertMode;
 
-    public IEntitySource GetSource_GiftOrReward(string context = null) => new EntitySource_Gift(this, context);
+    public IEntitySource GetSource_GiftOrReward(string context = null) => new EntitySource_Gift();
 
     /// <summary>Drops an item on the player for it to pick up at once; the slot in Main.item.</summary>
     public int QuickSpawnItem(IEntitySource source, int item, int stack = 1)

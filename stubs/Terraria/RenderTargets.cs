@@ -8,11 +8,7 @@ namespace Terraria.GameContent;
 /// <summary>Something that draws into its own render target before the frame; Main calls PrepareRenderTarget each frame.</summary>
 public interface INeedRenderTargetContent
 {
-    bool IsReady { get; }
-
     void PrepareRenderTarget(GraphicsDevice device, SpriteBatch spriteBatch);
-
-    void Reset();
 }
 
 /// <summary>A player's head, drawn into a small target with a border of the chosen colour once requested.</summary>

@@ -16,13 +16,9 @@ public class UnifiedRandom
         _random = new Random(Seed);
     }
 
-    public int Next() => _random.Next();
-
     public int Next(int maxValue) => _random.Next(maxValue);
 
     public int Next(int minValue, int maxValue) => _random.Next(minValue, maxValue);
-
-    public double NextDouble() => _random.NextDouble();
 
     public float NextFloat() => (float)_random.NextDouble();
 }

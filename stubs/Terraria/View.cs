@@ -8,8 +8,6 @@ namespace Terraria.Graphics;
 public class Camera
 {
     public Vector2 UnscaledPosition => Main.screenPosition;
-
-    public Vector2 UnscaledSize => new(Main.screenWidth, Main.screenHeight);
 }
 
 /// <summary>The game view: zoom about the centre of the screen.</summary>
