@@ -348,6 +348,10 @@ public partial class Main
             new LegacyGameInterfaceLayer("Vanilla: Mouse Text", DrawMouseText, InterfaceScaleType.UI),
         };
         SystemLoader.ModifyInterfaceLayers(layers);
+        // The interface reads the cursor in interface space: the pointer over UIScale, never flipped.
+        // The world's values are put back after.
+        var (worldX, worldY) = (mouseX, mouseY);
+        (mouseX, mouseY) = ((int)(_oldMouse.X / UIScale), (int)(_oldMouse.Y / UIScale));
         foreach (GameInterfaceLayer layer in layers)
         {
             if (!layer.Active)
@@ -378,6 +382,8 @@ public partial class Main
             DrawMouseText();
             spriteBatch.End();
         }
+
+        (mouseX, mouseY) = (worldX, worldY);
     }
 
     private static bool DrawHealthBars()
@@ -446,7 +452,7 @@ public partial class Main
             return true;
         }
 
-        Vector2 at = new Vector2(mouseX, mouseY) / UIScale + new Vector2(16, 16);
+        Vector2 at = new Vector2(mouseX, mouseY) + new Vector2(16, 16);
         Utils.DrawBorderString(spriteBatch, _mouseText, at, Color.White, 1f);
         _mouseText = null;
         return true;

@@ -79,6 +79,7 @@ public partial class NPC : Entity
         gravity = 0.3f;
         maxFallSpeed = 10f;
         whoAmI = slot;
+        ModNPC = NPCLoader.GetNPC(Type);
         if (!ContentData.Npcs.TryGetValue(Type, out var data))
         {
             width = height = 16;
@@ -465,6 +466,12 @@ public partial class NPC : Entity
             return;
         }
 
+        // Soft caps: the excess over 8, 10, 12 and 14 is scaled by 0.9, 0.8, 0.7 and 0.6, and 16 is the most.
+        foreach (var (over, scale) in new[] { (8f, 0.9f), (10f, 0.8f), (12f, 0.7f), (14f, 0.6f) })
+        {
+            force = force > over ? over + (force - over) * scale : force;
+        }
+
         force = Math.Min(force, 16f);
         if (dealt * (Main.expertMode ? 15 : 10) <= lifeMax)
         {
@@ -473,7 +480,17 @@ public partial class NPC : Entity
             return;
         }
 
-        velocity.X = hitDirection < 0 ? Math.Max(velocity.X - force, -force) : Math.Min(velocity.X + force, force);
+        // A velocity against the hit is first cancelled by one force, then pushed by another.
+        if (hitDirection < 0 && velocity.X > -force)
+        {
+            velocity.X = Math.Max(velocity.X - (velocity.X > 0f ? force : 0f) - force, -force);
+        }
+        else if (hitDirection > 0 && velocity.X < force)
+        {
+            velocity.X = Math.Min(velocity.X + (velocity.X < 0f ? force : 0f) + force, force);
+        }
+
+        force *= type == NPCID.SnowFlinx ? 1.5f : 1f;
         float limit = force * (noGravity ? -0.5f : -0.75f);
         if (velocity.Y > limit)
         {

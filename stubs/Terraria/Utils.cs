@@ -86,7 +86,7 @@ public static class IngameOptions
 
         var marker = new Rectangle((int)(left.X + 4f * scale + inner * MathHelper.Clamp(perc, 0f, 1f)) - 2, (int)left.Y - 2, 5, (int)height + 4);
         sb.Draw(Placeholders.Pixel, marker, lockState == 1 ? Color.Yellow : Color.White);
-        float mouse = Main.mouseX / Main.UIScale;
+        float mouse = Main.mouseX;
         return MathHelper.Clamp((mouse - (left.X + 4f * scale)) / inner, 0f, 1f);
     }
 }

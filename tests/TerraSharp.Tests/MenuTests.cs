@@ -1,6 +1,6 @@
 /*
  * Tests of the main menu (issue 5) and the item windows (issue 6), driven with the mouse of the
- * test display: a click on a toggle row flips its setting; dragging a number's bar keeps it within
+ * test display: a click on a toggle row flips its setting, also while gravity is reversed; dragging a number's bar keeps it within
  * its range and a right-click puts the default back; an action button runs its action in a world
  * and is disabled on the title screen; a window button opens its window; a slot click in the item
  * browser gives the player a full stack (one with Shift); Max Stack and Duplicate in the editor
@@ -54,6 +54,25 @@ public sealed class MenuTests : IDisposable
         finally
         {
             game.Run(() => Settings.GodMode = false);
+        }
+    }
+
+    /// <summary>The windows read the pointer unflipped while gravity is reversed, so a click hits the row under it.</summary>
+    [Fact]
+    public void ClickOnARowHitsItWhileGravityIsReversed()
+    {
+        Menu(0);
+        try
+        {
+            game.Run(() => Settings.GravityFlip = true);
+            Assert.True(game.Until(() => Main.LocalPlayer.gravDir == -1f, 60));
+            game.Press(Row(11).X, Row(11).Y);   // Gravity Flip
+            Assert.False(game.Run(() => Settings.GravityFlip || Settings.NoKnockback));
+        }
+        finally
+        {
+            game.Run(() => Settings.GravityFlip = Settings.NoKnockback = false);
+            game.Until(() => Main.LocalPlayer.gravDir == 1f, 60);
         }
     }
 

@@ -1,13 +1,12 @@
 /*
  * Combat simulation: the shot preview's dry run, the profiler's ratings, and the simulation calls
- * (Ballistics learning, Path and Solve; the Sandbox runs; NpcMotion's prediction and its fallback).
+ * (Ballistics learning, Path and Solve; the Sandbox runs; NpcMotion's prediction, also of a struck NPC, and its fallback).
  * Live flights are recorded frame by frame with a small component of this file's own.
  */
 using Microsoft.Xna.Framework;
 using Terraria;
 using Terraria.Audio;
 using Terraria.ID;
-using Terraria.ModLoader;
 using TerraSharp.Core;
 using TerraSharp.Features.Combat;
 using TerraSharp.Simulation;
@@ -247,7 +246,7 @@ public sealed class SimulationTests(GameFixture game) : IDisposable
         try
         {
             Ground();
-            int zombie = game.Run(() => NPC.NewNPC(WorldGen.Source, 140 * 16, WorldGen.SurfaceY(140) * 16, NPCID.Zombie));
+            int zombie = game.Run(() => NPC.NewNPC(WorldGen.Source, 147 * 16, WorldGen.SurfaceY(147) * 16, NPCID.Zombie));
             game.Frames(20);
             Vector2 start = default, predicted = default;
             var moved = Record(() =>
@@ -258,18 +257,31 @@ public sealed class SimulationTests(GameFixture game) : IDisposable
             Assert.True(predicted.Length() > 8);
             Assert.InRange(Vector2.Distance(moved[^1] - start, predicted), 0, 4);
 
-            // A modded NPC cannot be stepped: its velocity carries on (the acceleration term stops at 40 ticks).
-            Vector2 late = game.Run(() =>
+            // An arrow from the player's side strikes the zombie walking on the ground toward the player, against its motion.
+            Assert.True(game.Until(() => Main.npc[zombie].velocity is { X: < 0f, Y: 0f }));
+            moved = Record(() =>
             {
                 NPC npc = Main.npc[zombie];
-                (npc.ModNPC, npc.velocity) = (new ModNPC(), new Vector2(5, -7));
-                return NpcMotion.Offset(npc, 60) - NpcMotion.Offset(npc, 50);
+                Projectile.NewProjectile(WorldGen.Source, npc.Bottom - new Vector2(60, 20), new Vector2(10, 0), ProjectileID.WoodenArrowFriendly, 9, 4f, Main.myPlayer);
+                (start, predicted) = (npc.position, NpcMotion.Offset(npc, 40));
+            }, 40, () => Main.npc[zombie].position);
+            Assert.True(game.Run(() => Main.npc[zombie].life < Main.npc[zombie].lifeMax));
+            Assert.InRange(Vector2.Distance(moved[^1] - start, predicted), 0, 1);
+
+            // The content mod's Moss Slime, the first id after the vanilla NPCs, cannot be stepped: Move refuses it and its
+            // velocity carries on (the acceleration term stops at 40 ticks).
+            var (refused, late) = game.Run(() =>
+            {
+                NPC npc = Main.npc[NPC.NewNPC(WorldGen.Source, 150 * 16, WorldGen.SurfaceY(150) * 16, NPCID.Count)];
+                npc.velocity = new Vector2(5, -7);
+                return (Sandbox.Move(npc, 10, new Vector2[11], new Vector2[11]), NpcMotion.Offset(npc, 60) - NpcMotion.Offset(npc, 50));
             });
+            Assert.Equal(-1, refused);
             Assert.InRange(Vector2.Distance(late, new Vector2(50, -70)), 0, 0.01f);
         }
         finally
         {
-            game.Run(() => { foreach (NPC npc in Main.npc) { npc.ModNPC = null; npc.active = false; } });
+            game.Run(() => { foreach (NPC npc in Main.npc) npc.active = false; });
         }
     }
 }
