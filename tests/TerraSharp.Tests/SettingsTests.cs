@@ -1,7 +1,7 @@
 /*
  * Tests of issue 2's own classes: Settings' Flush and Load round trip (toggles, numbers, the item
  * lists the pickers hold, waypoints of two worlds, a learned flight model, window positions,
- * hotkeys) and its missing and broken files; TileCollision.Sweep; Guard.Run.
+ * hotkeys) and its missing, broken and null-holding files; TileCollision.Sweep; Guard.Run.
  */
 using System.Reflection;
 using Microsoft.Xna.Framework;
@@ -107,34 +107,61 @@ public class SettingsTests(GameFixture game)
         });
     }
 
-    /// <summary>A broken file changes nothing, even when its first values parse.</summary>
+    /// <summary>
+    /// A broken file changes nothing, even when its first values parse, and a null part or entry
+    /// breaks it too; the load that meets one still shows the menu.
+    /// </summary>
     [Fact]
     public void MissingOrBrokenFileLeavesTheDefaults()
     {
-        game.Run(() =>
+        static void Unchanged()
         {
-            try
+            Assert.False(Settings.GodMode);
+            Assert.Equal(2f, Settings.SpeedMult);
+            Assert.Equal(Keys.F10, Settings.HotkeyBindings["Menu"]);
+            Assert.Equal(new[] { ItemID.Gel }, Settings.SellList);
+        }
+
+        try
+        {
+            game.Run(() =>
             {
                 Settings.SellList.Add(ItemID.Gel);
-                foreach (string text in new[] { null, "{ not json", "{\"Values\":{\"GodMode\":true,\"SpeedMult\":\"fast\"},\"SellList\":[9]}" })
+                foreach (string text in new[] { null, "{ not json", "{\"Values\":{\"GodMode\":true,\"SpeedMult\":\"fast\"},\"SellList\":[9]}",
+                    "{\"Values\":{\"GodMode\":true},\"Windows\":{\"menu\":null}}" })
                 {
                     System.IO.File.Delete(File);
                     if (text != null)
                         System.IO.File.WriteAllText(File, text);
                     Settings.Load();
-                    Assert.False(Settings.GodMode);
-                    Assert.Equal(2f, Settings.SpeedMult);
-                    Assert.Equal(Keys.F10, Settings.HotkeyBindings["Menu"]);
-                    Assert.Equal(new[] { ItemID.Gel }, Settings.SellList);
+                    Unchanged();
                 }
-            }
-            finally
+            });
+            ((Action)AppDomain.CurrentDomain.GetData("TerraSharp.Unload"))();
+            game.Run(() =>
+            {
+                System.IO.File.WriteAllText(File, "{\"Values\":{\"GodMode\":true},\"SellList\":null}");
+                Plugin.Load();
+            });
+            game.Frames(1);
+            game.Run(() =>
+            {
+                Unchanged();
+                Assert.True(WindowManager.Menu.Open);
+            });
+        }
+        finally
+        {
+            game.Run(() =>
             {
                 Settings.GodMode = false;
                 Settings.SellList.Clear();
                 System.IO.File.Delete(File);
-            }
-        });
+                if (!Plugin.Active)
+                    Plugin.Load();
+            });
+            game.Frames(1);
+        }
     }
 
     [Fact]

@@ -70,7 +70,11 @@ public static class Settings
     private static readonly FieldInfo[] Values =
         typeof(Settings).GetFields(BindingFlags.Public | BindingFlags.Static).Where(field => !field.IsInitOnly).ToArray();
 
-    private static readonly JsonSerializerOptions Options = new() { WriteIndented = true, Converters = { new JsonStringEnumConverter() } };
+    /// <summary>A null where the file's parts or a waypoint's name belong fails the parse.</summary>
+    private static readonly JsonSerializerOptions Options = new()
+    {
+        WriteIndented = true, RespectNullableAnnotations = true, Converters = { new JsonStringEnumConverter() },
+    };
 
     private static string FilePath => Path.Combine(Main.SavePath, "TerraSharp.json");
 
@@ -93,6 +97,10 @@ public static class Settings
         try
         {
             saved = JsonSerializer.Deserialize<Saved>(File.ReadAllText(FilePath), Options);
+            // Null entries inside the lists and tables are not checked by the parse, so they are here.
+            if (saved.Waypoints.Values.Any(list => list is null || list.Contains(null)) || saved.FlightModels.ContainsValue(null)
+                || saved.Windows.ContainsValue(null))
+                throw new JsonException("A settings entry is null.");
             foreach (FieldInfo field in Values)
                 if (saved.Values.TryGetValue(field.Name, out JsonElement element))
                     values.Add((field, field.FieldType == typeof(Color) ? new Color { PackedValue = element.GetUInt32() }
