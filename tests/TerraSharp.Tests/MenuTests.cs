@@ -1,14 +1,16 @@
 /*
  * Tests of the main menu (issue 5) and the item windows (issue 6), driven with the mouse of the
- * test display: a click on a toggle row flips its setting, also while gravity is reversed;
- * dragging a number's bar keeps it within its range and a right-click puts the default back; an
- * action button runs its action in a world and is disabled on the title screen; a window button
- * opens its window; a slot click in the item browser gives the player a full stack (one with
- * Shift); Max Stack and Duplicate in the editor change the inventory, and Duplicate does nothing
- * when it is full; a picker click adds and then removes a type from its set.
+ * test display: a click on a toggle row flips its setting, also while gravity is reversed, and a
+ * fresh load's clip lets every row be hit; dragging a number's bar keeps it within its range and a
+ * right-click puts the default back; an action button runs its action in a world and is disabled on
+ * the title screen; a window button opens its window; a slot click in the item browser gives the
+ * player a full stack (one with Shift); Max Stack and Duplicate in the editor change the inventory,
+ * and Duplicate does nothing when it is full; a picker click adds and then removes a type from its
+ * set.
  */
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using System.Runtime.Loader;
 using Terraria;
 using Terraria.ID;
 using Terraria.ModLoader;
@@ -50,6 +52,22 @@ public sealed class MenuTests : IDisposable
             Assert.True(game.Run(() => Settings.GodMode));
             game.Press(Row(0).X, Row(0).Y);
             Assert.False(game.Run(() => Settings.GodMode));
+
+            // Freshly loaded, before any clip has ended, the clip still lets every row be hit.
+            Assert.True(game.Run(() =>
+            {
+                var fresh = new AssemblyLoadContext("fresh", isCollectible: true);
+                try
+                {
+                    var plugin = fresh.LoadFromAssemblyPath(typeof(Widgets).Assembly.Location);
+                    var clip = plugin.GetType(typeof(Widgets).FullName!)!.GetProperty(nameof(Widgets.Clip))!;
+                    return ((Rectangle)clip.GetValue(null)!).Contains(Row(0));
+                }
+                finally
+                {
+                    fresh.Unload();
+                }
+            }));
         }
         finally
         {

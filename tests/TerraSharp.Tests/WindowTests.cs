@@ -148,6 +148,7 @@ public sealed class WindowTests(GameFixture game)
                 Main.player[1].inventory[0].SetDefaults(ItemID.IronBroadsword);
                 Main.player[1].armor[0].SetDefaults(ItemID.CopperHelmet);
                 Main.player[1].AddBuff(BuffID.Swiftness, 3600);
+                Main.LocalPlayer.name = "Player with a name far too long for its row";
                 WindowManager.HideAll();
                 WindowManager.Players.Pos = new Vector2(640, 150);
                 WindowManager.Show(WindowManager.Players);
@@ -166,6 +167,9 @@ public sealed class WindowTests(GameFixture game)
                     && shown >= Math.Min(before[i], after[i]) - 1 && shown <= Math.Max(before[i], after[i]) + 1);
                 Assert.Contains("Teammate " + i, texts);
             }
+            // The 554 px row gives the name what lies between 50 px in and 8 px before the 270 px
+            // of buttons, at 0.85 of the placeholder font's 9 px advance.
+            Assert.Contains(texts, t => t.StartsWith("Player with") && t.EndsWith("...") && t.Length * 9 * 0.85f <= 554 - 270 - 50 - 8);
 
             // Row 1 (Teammate 1): Teleport, Spectate and Inspect buttons. The camera follows the
             // teammate 40 tiles away, then the teleport puts the local player at its feet.
@@ -214,7 +218,7 @@ public sealed class WindowTests(GameFixture game)
         finally
         {
             Multiplayer(false);
-            game.Run(() => { Settings.PartyFrames = false; Spectate.Stop(); WindowManager.HideAll(); });
+            game.Run(() => { Main.LocalPlayer.name = "Player"; Settings.PartyFrames = false; Spectate.Stop(); WindowManager.HideAll(); });
             game.Run(() => { foreach (Player mate in Main.player.Skip(1)) Array.Clear(mate.buffType); });
         }
     }

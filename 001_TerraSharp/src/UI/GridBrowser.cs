@@ -388,6 +388,7 @@ public abstract class GridBrowser : Window
                 // Infinite_Icons has no gap between its eleven cells; shrink the source width by a texel on
                 // each side so LinearClamp sampling can't pick up the next tab's icon.
                 var source = GameTextures.Frame(atlas, 11, 1, tab.Icon);
+                source.X += 1;
                 source.Width -= 2;
                 Widgets.Icon(atlas, new Rectangle(cell.X + 4, cell.Y + 4, cell.Width - 8, cell.Height - 8),
                     source, 1, i == selected || Widgets.Hot(cell) ? Color.White : Color.White * 0.7f);

@@ -68,7 +68,7 @@ namespace TerraSharp.UI
 
             // The name is ellipsized to the space between the text start and the buttons, less 8
             // px.
-            string name = Render.Ellipsize(local ? player.name + " (you)" : player.name, 0.85f, buttonsLeft - textX - 8);
+            string name = Render.Ellipsize(local ? player.name + " (you)" : player.name, 0.85f, buttonsLeft - row.X - textX - 8);
             Render.Text(Widgets.SpriteBatch, name, new Vector2(row.X + textX, row.Y + 4), Render.TeamColor(player), 0.85f);
             Render.Text(Widgets.SpriteBatch, Details(player, local), new Vector2(row.X + textX, row.Y + 24), player.dead ? Widgets.Red : Widgets.Dim, 0.72f);
 

@@ -53,14 +53,14 @@ namespace TerraSharp.UI
         /// through it.
         /// </summary>
         public static SpriteBatch SpriteBatch { get; set; } = null!;
-        /// <summary>The region the current spritebatch clips to.</summary>
-        public static Rectangle Clip { get; private set; } = NoClip;
         /// <summary>
         /// Sentinel meaning no clip is active: it spans far beyond any screen, so Clip.Contains in
         /// Hot passes anywhere, and RestoreScissor compares against it to tell whether a clip is
         /// open.
         /// </summary>
         private static readonly Rectangle NoClip = new Rectangle(-100000, -100000, 200000, 200000);
+        /// <summary>The region the current spritebatch clips to.</summary>
+        public static Rectangle Clip { get; private set; } = NoClip;
         /// <summary>
         /// The device scissor saved by BeginClip and put back by RestoreScissor.
         /// </summary>
