@@ -105,7 +105,7 @@ public static class GameTextures
     /// <summary>
     /// The rectangle of one cell in a sheet split into equal frames.
     /// </summary>
-    public static Rectangle Frame(Texture2D texture, int horizontalFrames, int verticalFrames, int x, int y)
+    public static Rectangle Frame(Texture2D texture, int horizontalFrames, int verticalFrames, int x = 0, int y = 0)
     {
         // Integer division sizes the cells. A 100×60 sheet with 4×3 frames gives 25×20 cells, so
         // cell (2,1) is the rectangle (50, 20, 25, 20).

@@ -67,7 +67,7 @@ namespace TerraSharp.UI
 
         protected override void DrawSlot(int type, Rectangle bounds, bool hot)
         {
-            Widgets.Slot(bounds, hot, item: false);
+            Widgets.Slot(bounds, hot);
             // Loads the NPC's assets first, so the texture lookup below can find them.
             Main.instance.LoadNPC(type);
             Texture2D texture = GameTextures.Get("Npc", type);
@@ -84,7 +84,7 @@ namespace TerraSharp.UI
                 if (Widgets.Click)
                 {
                     NpcSpawner.Spawn(type, Widgets.Shift ? Batch : 1);
-                    Widgets.Sound();
+                    Widgets.Sound(SoundID.MenuTick);
                 }
             }
         }

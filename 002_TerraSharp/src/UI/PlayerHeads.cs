@@ -46,7 +46,7 @@ namespace TerraSharp.UI
             Instance.Reset();
         }
 
-        public static void Draw(Player player, Vector2 center, float scale)
+        public static void Draw(Player player, Vector2 center, float scale = 1f)
         {
             PlayerHeadDrawRenderTargetContent head = Instance._heads[player.whoAmI];
             head.UsePlayer(player);
