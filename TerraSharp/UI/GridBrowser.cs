@@ -111,11 +111,11 @@ public abstract class GridBrowser : Window
         _subTabs = categories.Select(category => category.Subcategories is { } subs
             ? subs.Prepend(new BrowserCategory("All", category.Fits)).ToArray()
             : null).ToArray();
-        var id_order = new BrowserSort("ID", null);
+        var byId = new BrowserSort("ID", null);
         var byName = new BrowserSort("Name", (a, b) => string.Compare(index.Name(a), index.Name(b), StringComparison.OrdinalIgnoreCase));
         // ID has a null order, so Filter keeps its match order; Name compares case-insensitively
         // and Filter breaks ties by id; subclass sorts follow.
-        _sorts = [id_order, byName, .. sorts];
+        _sorts = [byId, byName, .. sorts];
         Index = index;
     }
 
@@ -162,10 +162,10 @@ public abstract class GridBrowser : Window
 
         Widgets.Field(_search, new Rectangle(body.X, top, body.Width, 36));
 
-        int cats_y = top + 42;
+        int toolbarY = top + 42;
         // Each step returns the y where the next row begins.
-        int results_y = DrawToolbar(body, cats_y);
-        int grid_y = DrawCategories(body, results_y);
+        int tabsY = DrawToolbar(body, toolbarY);
+        int gridY = DrawCategories(body, tabsY);
 
         // Called every frame; with unchanged arguments Filter returns at once.
         Index.Filter(_search.Text, CurrentFits(), _sorts[_sort].Order);
@@ -177,12 +177,12 @@ public abstract class GridBrowser : Window
 
         // Drawn after filtering so the count matches the current results, right-aligned on the
         // toolbar row.
-        Render.TextRight(Widgets.SpriteBatch, $"{Index.Ids.Count} {_noun}", new Rectangle(body.X, cats_y, body.Width - 2, ToolbarHeight), Widgets.Dim, 0.8f);
+        Render.TextRight(Widgets.SpriteBatch, $"{Index.Ids.Count} {_noun}", new Rectangle(body.X, toolbarY, body.Width - 2, ToolbarHeight), Widgets.Dim, 0.8f);
 
-        var grid_outer = new Rectangle(body.X, grid_y, body.Width, bottom - grid_y);
-        Widgets.Panel(grid_outer, Widgets.InnerBg);
+        var gridOuter = new Rectangle(body.X, gridY, body.Width, bottom - gridY);
+        Widgets.Panel(gridOuter, Widgets.InnerBg);
         // The grid is inset 10px on the left, top and bottom and 24px on the right.
-        DrawGrid(Index.Ids, new Rectangle(grid_outer.X + 10, grid_outer.Y + 10, grid_outer.Width - 34, grid_outer.Height - 20));
+        DrawGrid(Index.Ids, new Rectangle(gridOuter.X + 10, gridOuter.Y + 10, gridOuter.Width - 34, gridOuter.Height - 20));
     }
 
     // Reads every name a mod filter can offer, once.
@@ -353,17 +353,17 @@ public abstract class GridBrowser : Window
     // the row's leftover width, wide enough for their own text. Returns whether the selection changed.
     private bool DrawTabs(Rectangle body, BrowserCategory[] tabs, ref int selected, int y, int height, float scale)
     {
-        int fluid = tabs.Count(tab => tab.Icon >= 0);
-        int width(BrowserCategory tab) => (int)Math.Ceiling(Render.Measure(tab.Name, scale).X) + 16;
-        int rigid = tabs.Length - fluid;
+        int iconTabs = tabs.Count(tab => tab.Icon >= 0);
+        int TabWidth(BrowserCategory tab) => (int)Math.Ceiling(Render.Measure(tab.Name, scale).X) + 16;
+        int textTabs = tabs.Length - iconTabs;
         int total = body.Width - Gap * (tabs.Length - 1);
-        int text = tabs.Where(tab => tab.Icon < 0).Sum(width);
+        int textWidth = tabs.Where(tab => tab.Icon < 0).Sum(TabWidth);
         // Icon cells share what the text tabs leave, clamped to 24..38px.
-        int icon = fluid == 0 ? 0 : Math.Max(SubTabHeight, Math.Min(IconTabWidth, (total - text) / fluid));
+        int iconWidth = iconTabs == 0 ? 0 : Math.Max(SubTabHeight, Math.Min(IconTabWidth, (total - textWidth) / iconTabs));
         // For example, width 400 with 3 icon tabs and 2 text tabs of 50 and 60 gives total 384,
         // icon 38 and extra (384-110-114)/2 = 80 for each text tab.
-        int extra = rigid == 0 ? 0 : (total - text - fluid * icon) / rigid;
-        var atlas = fluid > 0 ? GameTextures.Request("Images/UI/Creative/Infinite_Icons") : null;
+        int extra = textTabs == 0 ? 0 : (total - textWidth - iconTabs * iconWidth) / textTabs;
+        var atlas = iconTabs > 0 ? GameTextures.Request("Images/UI/Creative/Infinite_Icons") : null;
 
         bool changed = false;
         int x = body.X;
@@ -371,7 +371,7 @@ public abstract class GridBrowser : Window
         {
             var tab = tabs[i];
             bool iconic = tab.Icon >= 0;
-            var cell = new Rectangle(x, y, iconic ? icon : width(tab) + extra, height);
+            var cell = new Rectangle(x, y, iconic ? iconWidth : TabWidth(tab) + extra, height);
             x += cell.Width + Gap;
 
             // Clicking the already selected tab changes nothing.
