@@ -128,49 +128,49 @@ namespace TerraSharp.UI
             // Centres both blocks plus a 40 px gap: 164 + 40 + 140 = 344 px.
             int left = body.X + (body.Width - leftWidth - 40 - rightWidth) / 2;
             int right = left + leftWidth + 40;
-            int rows = y + LabelHeight;
+            int rowsY = y + LabelHeight;
 
             ColumnHeaders(left + leftLabelWidth, y, "Dye", "Vanity", "Equip");
-            int loadouts = 0;
+            int rowCount = 0;
             for (int i = 0; i < Columns; i++)
             {
-                // Skipped slots leave no hole, because loadouts rather than i sets each row's
+                // Skipped slots leave no hole, because rowCount rather than i sets each row's
                 // position.
                 if (!player.IsItemSlotUnlockedAndUsable(i))
                 {
                     continue;
                 }
 
-                int slot = rows + loadouts * SlotStep;
-                loadouts++;
-                // loadouts is already incremented here, so with all three armour rows drawn, the
+                int rowY = rowsY + rowCount * SlotStep;
+                rowCount++;
+                // rowCount is already incremented here, so with all three armour rows drawn, the
                 // row for i = 3 is labelled Acc 1.
-                RowLabel(i < 3 ? ArmorLabels[i] : $"Acc {loadouts - 3}", left, slot, leftLabelWidth);
-                Slot(player.dye[i], left + leftLabelWidth, slot, "InventoryBack12", DyeIcon);
+                RowLabel(i < 3 ? ArmorLabels[i] : $"Acc {rowCount - 3}", left, rowY, leftLabelWidth);
+                Slot(player.dye[i], left + leftLabelWidth, rowY, "InventoryBack12", DyeIcon);
                 // The vanity item for slot i sits Columns places later in player.armor.
-                Slot(player.armor[i + Columns], left + leftLabelWidth + SlotStep, slot,
+                Slot(player.armor[i + Columns], left + leftLabelWidth + SlotStep, rowY,
                     "InventoryBack8", i < 3 ? VanityArmorIcons[i] : VanityAccessoryIcon);
-                Slot(player.armor[i], left + leftLabelWidth + 2 * SlotStep, slot,
+                Slot(player.armor[i], left + leftLabelWidth + 2 * SlotStep, rowY,
                     "InventoryBack3", i < 3 ? ArmorIcons[i] : AccessoryIcon);
             }
 
             ColumnHeaders(right + rightLabelWidth, y, "Dye", "Equip");
             for (int i = 0; i < player.miscEquips.Length; i++)
             {
-                int slot = rows + i * SlotStep;
-                RowLabel(MiscLabels[i], right, slot, rightLabelWidth);
-                Slot(player.miscDyes[i], right + rightLabelWidth, slot, "InventoryBack12", DyeIcon);
-                Slot(player.miscEquips[i], right + rightLabelWidth + SlotStep, slot,
+                int rowY = rowsY + i * SlotStep;
+                RowLabel(MiscLabels[i], right, rowY, rightLabelWidth);
+                Slot(player.miscDyes[i], right + rightLabelWidth, rowY, "InventoryBack12", DyeIcon);
+                Slot(player.miscEquips[i], right + rightLabelWidth + SlotStep, rowY,
                     "InventoryBack3", MiscIcons[i]);
             }
 
-            int previewTop = rows + player.miscEquips.Length * SlotStep + 4;
+            int previewTop = rowsY + player.miscEquips.Length * SlotStep + 4;
             // The preview is at least 110 px tall but stretches to the bottom of the last
-            // left-hand slot; with eight rows and five misc rows, (rows + 316) - (rows + 204) =
+            // left-hand slot; with eight rows and five misc rows, (rowsY + 316) - (rowsY + 204) =
             // 112.
             var preview = new Rectangle(right, previewTop,
                 previewWidth, System.Math.Max(previewHeight,
-                    rows + loadouts * SlotStep - SlotStep + SlotSize - previewTop));
+                    rowsY + rowCount * SlotStep - SlotStep + SlotSize - previewTop));
             Widgets.Panel(preview, Widgets.InnerBg);
             PlayerPortrait.Draw(player, preview);
 
@@ -179,7 +179,7 @@ namespace TerraSharp.UI
                 preview.Bottom - SlotSize - HeaderHeight, Widgets.Dim, 0.7f);
             Slot(player.HeldItem, heldX, preview.Bottom - SlotSize, "InventoryBack", selected: true);
 
-            return System.Math.Max(LabelHeight + loadouts * SlotStep, preview.Bottom - y);
+            return System.Math.Max(LabelHeight + rowCount * SlotStep, preview.Bottom - y);
         }
 
         private static void ColumnHeaders(int x, int y, params string[] titles)
