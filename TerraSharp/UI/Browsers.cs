@@ -163,14 +163,14 @@ namespace TerraSharp.UI
 
         /// <summary>
         /// Draws one player's frame and returns the vertical advance: 36 px plus 19 when any debuff
-        /// shows, plus a 4 px gap. Three debuffs give a 55 px frame and an advance of 59. buffRows
-        /// counts debuffs, but every debuff fits into that single extra row.
+        /// shows, plus a 4 px gap. Three debuffs give a 55 px frame and an advance of 59. debuffs
+        /// counts them all, but they share that single extra row.
         /// </summary>
         private int Frame(Player player, int x, int y, int width)
         {
-            int buffRows = 0;
-            foreach (int type in player.buffType) if (ShownDebuff(type)) buffRows++;
-            var frame = new Rectangle(x, y, width, 36 + (buffRows > 0 ? 19 : 0));
+            int debuffs = 0;
+            foreach (int type in player.buffType) if (ShownDebuff(type)) debuffs++;
+            var frame = new Rectangle(x, y, width, 36 + (debuffs > 0 ? 19 : 0));
             _frames.Add(frame);
             float alpha = player.dead ? 0.5f : 1f;
             Render.FillSoft(Widgets.SpriteBatch, frame, Color.Black * 0.45f);
@@ -182,22 +182,22 @@ namespace TerraSharp.UI
             int textX = frame.X + 38;
             // Text area runs from 38 px after the left edge to 26 px before the right edge, which
             // leaves the column for the eye and held-item icons.
-            int width2 = frame.Right - 26 - textX;
+            int textWidth = frame.Right - 26 - textX;
             Eye(player, eye);
-            int right = textX + width2;
+            int right = textX + textWidth;
             // Stats are laid out from the right: each Stat call returns the new left edge. Life or
             // death text comes first, then defence 4 px further left, then potion sickness 20 px
             // further left, and the name is ellipsized into whatever width remains.
             right = Stat(player.dead ? DeathText(player) : $"{player.statLife}/{player.statLifeMax2}", right, frame.Y, player.dead ? null : GameTextures.Get("Heart"), null, (player.dead ? Widgets.Red : Color.White) * alpha, null);
-            if (!player.dead && GameTextures.Get("Extra", 58) is { } shield) { int defense = (int)player.statDefense; right = Stat($"{defense}", right - 4, frame.Y, shield, GameTextures.Frame(shield, 3, 2), Color.White * alpha, $"{defense} {Lang.inter[10].Value}"); }
+            if (!player.dead && GameTextures.Get("Extra", 58) is { } shield) { int defense = player.statDefense; right = Stat($"{defense}", right - 4, frame.Y, shield, GameTextures.Frame(shield, 3, 2), Color.White * alpha, $"{defense} {Lang.inter[10].Value}"); }
             int sickness = player.FindBuffIndex(BuffID.PotionSickness);
             if (sickness >= 0) { right -= 20; PotionSickness(player, sickness, new Rectangle(right, frame.Y + 3, IconSize, IconSize)); }
             Render.Text(Widgets.SpriteBatch, Render.Ellipsize(player.name, 0.7f, right - textX - 6), new Vector2(textX, frame.Y + 2), Render.TeamColor(player) * alpha, 0.7f);
             // Math.Max(1, …) avoids dividing by zero, and dead players show empty bars.
-            Bar(new Rectangle(textX, frame.Y + 21, width2, 8), player.dead ? 0f : (float)player.statLife / Math.Max(1, player.statLifeMax2), Life);
-            Bar(new Rectangle(textX, frame.Y + 31, width2, 3), player.dead ? 0f : (float)player.statMana / Math.Max(1, player.statManaMax2), Mana);
+            Bar(new Rectangle(textX, frame.Y + 21, textWidth, 8), player.dead ? 0f : (float)player.statLife / Math.Max(1, player.statLifeMax2), Life);
+            Bar(new Rectangle(textX, frame.Y + 31, textWidth, 3), player.dead ? 0f : (float)player.statMana / Math.Max(1, player.statManaMax2), Mana);
             // The debuff row starts at frame.Y + 36, inside the 19 extra pixels added above.
-            if (buffRows > 0) Debuffs(player, new Rectangle(textX, frame.Y + RowHeight - 4, width2, IconSize));
+            if (debuffs > 0) Debuffs(player, new Rectangle(textX, frame.Y + RowHeight - 4, textWidth, IconSize));
             return frame.Height + 4;
         }
 

@@ -121,7 +121,7 @@ namespace TerraSharp.UI
             var frame = new Rectangle(x, y, width, 36 + (debuffs > 0 ? 19 : 0));
             _frames.Add(frame);
             // Dead players are drawn at half opacity through this multiplier.
-            float active = player.dead ? 0.5f : 1f;
+            float alpha = player.dead ? 0.5f : 1f;
             Render.FillSoft(Widgets.SpriteBatch, frame, Color.Black * 0.45f);
             if (Spectate.Target == player.whoAmI)
             {
@@ -139,17 +139,17 @@ namespace TerraSharp.UI
                     new Rectangle(eyeBounds.X, frame.Y + 2, IconSize, IconSize));
             }
 
-            // The text column starts past the head, and width2 leaves 26 pixels on the right for
+            // The text column starts past the head, and textWidth leaves 26 pixels on the right for
             // the eye and item column.
-            int textX = frame.X + 38, width2 = frame.Right - 26 - textX;
+            int textX = frame.X + 38, textWidth = frame.Right - 26 - textX;
             Eye(player, eyeBounds);
-            int right = textX + width2;
+            int right = textX + textWidth;
             string text = player.dead ? DeathText(player) : $"{player.statLife}/{player.statLifeMax2}";
             // Stat draws right-aligned text and returns its new left edge. Life, defense and
             // potion sickness are therefore laid out right to left, each starting where the
             // previous one ended.
             right = Stat(text, right, frame.Y, player.dead ? null : GameTextures.Get("Heart"), null,
-                (player.dead ? Widgets.Red : Color.White) * active);
+                (player.dead ? Widgets.Red : Color.White) * alpha);
             if (!player.dead)
             {
                 Texture2D shield = GameTextures.Get("Extra", 58);
@@ -157,7 +157,7 @@ namespace TerraSharp.UI
                 {
                     int defense = player.statDefense;
                     right = Stat(defense.ToString(), right - 4, frame.Y, shield, GameTextures.Frame(shield, 3, 2),
-                        Color.White * active, defense + " " + Lang.inter[10].Value);
+                        Color.White * alpha, defense + " " + Lang.inter[10].Value);
                 }
             }
 
@@ -172,16 +172,16 @@ namespace TerraSharp.UI
             // The name is clipped to whatever space the stats left, less 6 pixels, so it never
             // runs into them.
             Render.Text(Widgets.SpriteBatch, Render.Ellipsize(player.name, 0.7f, right - textX - 6),
-                new Vector2(textX, frame.Y + 2), Render.TeamColor(player) * active, 0.7f);
+                new Vector2(textX, frame.Y + 2), Render.TeamColor(player) * alpha, 0.7f);
             // Math.Max(1, …) prevents division by zero when a maximum is 0. Dead players show
             // empty bars.
-            Bar(new Rectangle(textX, frame.Y + 21, width2, 8), player.dead ? 0 : (float)player.statLife / Math.Max(1, player.statLifeMax2), Life);
-            Bar(new Rectangle(textX, frame.Y + 31, width2, 3), player.dead ? 0 : (float)player.statMana / Math.Max(1, player.statManaMax2), Mana);
+            Bar(new Rectangle(textX, frame.Y + 21, textWidth, 8), player.dead ? 0 : (float)player.statLife / Math.Max(1, player.statLifeMax2), Life);
+            Bar(new Rectangle(textX, frame.Y + 31, textWidth, 3), player.dead ? 0 : (float)player.statMana / Math.Max(1, player.statManaMax2), Mana);
             if (debuffs > 0)
             {
                 // The debuff row starts at frame.Y + 36, inside the extra 19 pixels added to the
                 // frame height.
-                Debuffs(player, new Rectangle(textX, frame.Y + RowHeight - 4, width2, IconSize));
+                Debuffs(player, new Rectangle(textX, frame.Y + RowHeight - 4, textWidth, IconSize));
             }
 
             return frame.Height + 4;
