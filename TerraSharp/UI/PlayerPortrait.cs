@@ -82,8 +82,8 @@ namespace TerraSharp.UI
 
                 // Subtracts half the player's size so the hitbox is centred in bounds, and the
                 // renderer is given this point plus Main.screenPosition.
-                var center = new Vector2(bounds.Center.X - player.width / 2f, bounds.Center.Y - player.height / 2f);
-                Main.PlayerRenderer.DrawPlayer(Main.Camera, player, center + Main.screenPosition, 0f, Vector2.Zero, 0f, Scale);
+                var topLeft = new Vector2(bounds.Center.X - player.width / 2f, bounds.Center.Y - player.height / 2f);
+                Main.PlayerRenderer.DrawPlayer(Main.Camera, player, topLeft + Main.screenPosition, 0f, Vector2.Zero, 0f, Scale);
             }
             catch (Exception)
             {

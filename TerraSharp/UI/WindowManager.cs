@@ -262,10 +262,10 @@ namespace TerraSharp.UI
             {
                 // Bare overlay: no shadow, panel, title or close box. Drags from anywhere on it
                 // when the window allows dragging.
-                var empty = Widgets.Hot(bounds) && window.Draggable;
-                if (empty)
+                var handle = Widgets.Hot(bounds) && window.Draggable;
+                if (handle)
                     Widgets.Tooltip = "Drag to move";
-                if (empty && Widgets.Click)
+                if (handle && Widgets.Click)
                 {
                     _dragging = window;
                     _dragOffset = window.Pos - new Vector2(Widgets.Mouse.X, Widgets.Mouse.Y);
@@ -314,10 +314,10 @@ namespace TerraSharp.UI
 
             // The title strip drags the window. A window without one drags from its border,
             // or from any point of its body the window itself marks as a drag handle.
-            bool inBody = !onClose && (hasTitle ? Widgets.Hot(titleBar) : Widgets.Hot(bounds) && (!content.Contains(Widgets.Mouse) || window.DragHandle(content, Widgets.Mouse)));
-            if (inBody)
+            bool drag = !onClose && (hasTitle ? Widgets.Hot(titleBar) : Widgets.Hot(bounds) && (!content.Contains(Widgets.Mouse) || window.DragHandle(content, Widgets.Mouse)));
+            if (drag)
                 Widgets.Tooltip = "Drag to move";
-            if (inBody && Widgets.Click)
+            if (drag && Widgets.Click)
             {
                 // The new position applies from the next Draw, since the drag update ran before
                 // drawing.
