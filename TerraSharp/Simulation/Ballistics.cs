@@ -269,9 +269,9 @@ public static class Ballistics
         {
             float dy = velocities[i].Y - velocities[i - 1].Y;
             // Drag shows as a change in the ratio of successive X speeds.
-            bool dx = Math.Abs(velocities[i - 1].X) > 0.3f
+            bool xRatioChanged = Math.Abs(velocities[i - 1].X) > 0.3f
                 && Math.Abs(velocities[i].X / velocities[i - 1].X - 1f) > 0.004f;
-            if (Math.Abs(dy) > 0.01f || dx)
+            if (Math.Abs(dy) > 0.01f || xRatioChanged)
             {
                 flightEnd = i;
                 break;
@@ -348,8 +348,7 @@ public static class Ballistics
 
     private static void LogModel(int type, FlightModel model, string source)
     {
-        string text = model.ToString();
-        Logged[type] = text;
+        Logged[type] = model.ToString();
     }
 
     public static Dictionary<int, SavedModel> Save()

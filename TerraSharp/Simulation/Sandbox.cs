@@ -667,9 +667,9 @@ public static class Sandbox
                     Rectangle frame = Item.GetDrawHitbox(item.type, player);
                     player.ItemCheck_ApplyUseStyle(player.HeightOffsetHitboxCenter, item, frame);
 
-                    GetMeleeHitbox(player, item, frame, out bool dontAttack, out Rectangle discs);
+                    GetMeleeHitbox(player, item, frame, out bool dontAttack, out Rectangle hitbox);
                     // Frames where the game reports no attack are stored as Rectangle.Empty.
-                    hitboxes[count] = dontAttack ? Rectangle.Empty : discs;
+                    hitboxes[count] = dontAttack ? Rectangle.Empty : hitbox;
                 }
             }
         }
@@ -717,12 +717,12 @@ public static class Sandbox
         probe.velocity = new(8f, 0f);
         probe.active = true;
 
-        int ticks = Fly(probe, slot, 600, ProfilePoints);
+        int points = Fly(probe, slot, 600, ProfilePoints);
         // Fewer than 9 points means fewer than 8 steps; a probe that flew and then died that soon
         // is marked failed, while a -1 from a throw was already marked by Fly.
-        if (ticks < 9)
+        if (points < 9)
         {
-            if (ticks >= 0)
+            if (points >= 0)
             {
                 FailedTypes.Add(type);
             }
@@ -730,17 +730,17 @@ public static class Sandbox
             return false;
         }
 
-        List<Vector2> offsets = new(ticks);
+        List<Vector2> offsets = new(points);
         // Per-tick displacements, so 9 points give 8 offsets.
-        for (int i = 1; i < ticks; i++)
+        for (int i = 1; i < points; i++)
         {
             offsets.Add(ProfilePoints[i] - ProfilePoints[i - 1]);
         }
 
-        // A probe that died early passes ticks minus 1; a full 601-point trace gives 600, which
-        // fails the test and passes 0.
-        int warmUp = ticks - 1 < 600 ? ticks - 1 : 0;
-        if (!Ballistics.Apply(model, offsets, warmUp, 8f))
+        // A probe that died early passes points minus 1 as its life; a full 601-point trace gives
+        // 600, which fails the test and passes 0.
+        int life = points - 1 < 600 ? points - 1 : 0;
+        if (!Ballistics.Apply(model, offsets, life, 8f))
         {
             return false;
         }
