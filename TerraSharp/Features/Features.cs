@@ -222,7 +222,6 @@ public static class HeldItemOverrides
 public static class ItemFeatures
 {
     private const int InventorySlots = 50;
-    private const int CoinSound = 18;
     private const int CarriedSlots = 58;
 
     /// <summary>
@@ -254,7 +253,7 @@ public static class ItemFeatures
         var item = EditTarget;
         if (item.type == 0 || item.stack >= item.maxStack) return;
         item.stack = item.maxStack;
-        UI.Widgets.Sound(7, -1, -1, 1);
+        UI.Widgets.Sound(SoundID.Grab, -1, -1, 1);
     }
 
     /// <summary>
@@ -271,7 +270,7 @@ public static class ItemFeatures
             if (inventory[slot].type != 0) continue;
             inventory[slot] = item.Clone();
             inventory[slot].favorited = false;
-            UI.Widgets.Sound(7, -1, -1, 1);
+            UI.Widgets.Sound(SoundID.Grab, -1, -1, 1);
             return;
         }
     }
@@ -296,7 +295,7 @@ public static class ItemFeatures
                 sold = true;
             }
         }
-        if (sold) UI.Widgets.Sound(CoinSound, -1, -1, 1);
+        if (sold) UI.Widgets.Sound(SoundID.Coins, -1, -1, 1);
     }
 
     /// <summary>
@@ -471,7 +470,7 @@ public static class MapFeatures
         // matching top-left corner of the player's box.
         PlayerFeatures.TeleportTo(target - new Vector2(player.width / 2f, player.height));
         Main.mapFullscreen = false;
-        UI.Widgets.Sound(2, -1, -1, 6);
+        UI.Widgets.Sound(SoundID.Item, -1, -1, 6);
     }
 }
 

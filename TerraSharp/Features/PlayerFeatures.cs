@@ -13,7 +13,6 @@ using TerraSharp.Core;
 using TerraSharp.Features.Combat;
 using TerraSharp.UI;
 using static TerraSharp.Core.Settings;
-using Ui = TerraSharp.UI.Widgets;
 
 namespace TerraSharp.Features;
 
@@ -320,7 +319,7 @@ public static class PlayerFeatures
     public static void TeleportSpawn()
     {
         var player = Main.LocalPlayer;
-        Ui.Sound(2, (int)player.position.X, (int)player.position.Y, 6);
+        Widgets.Sound(SoundID.Item, (int)player.position.X, (int)player.position.Y, 6);
         // Dust appears at the old spot, drifting at half the player's velocity, and again at the
         // spawn point, still.
         MirrorDust(player, player.velocity * 0.5f);

@@ -83,7 +83,7 @@ public static class Stats
                 // A kill needs life at 0 and a hostile, non-town NPC with lifeMax above 5.
                 if (life == 0 && !npc.friendly && !npc.townNPC && npc.lifeMax > 5) Kills++;
             }
-            (LastType[i], LastLife[i]) = npc.active ? ((int)npc.type, life) : (0, 0);
+            (LastType[i], LastLife[i]) = npc.active ? (npc.type, life) : (0, 0);
         }
         Damage += dealt;
         // The entry being overwritten is the damage from 180 updates ago, so the running sum drops

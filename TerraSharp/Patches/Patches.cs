@@ -78,8 +78,8 @@ internal static class SandboxGuards
 
         (Type type, string name, int dummy)[] spawns =
         {
-            (typeof(Dust), "NewDust", 6_000),
-            (typeof(Gore), "NewGore", 600)
+            (typeof(Dust), "NewDust", Main.maxDust),
+            (typeof(Gore), "NewGore", Main.maxGore)
         };
         // Only the NewDust and NewGore overloads returning int are rewritten; in a sandbox they
         // return the listed fixed value instead of a real slot index. Unlike the effect list,

@@ -96,7 +96,7 @@ namespace TerraSharp.UI
             Widgets.Tooltip = $"{Index.Name(type)}\n{(IsBoss(type) ? "Boss" : "NPC")} #{type}   {verb}";
             if (!Widgets.Click) return;
             Features.NpcSpawner.Spawn(type, Widgets.Shift ? Batch : 1);
-            Widgets.Sound(12);
+            Widgets.Sound(SoundID.MenuTick);
         }
 
         private static bool IsBoss(int type) => Sample(type)?.boss == true;

@@ -111,7 +111,7 @@ public sealed class BuffBrowser : GridBrowser {
                 Widgets.Tooltip = Index.Name(type) + "\n" + Lang.GetBuffDescription(type) + "\nClick to remove";
                 if (Widgets.Click) {
                     player.DelBuff(i);
-                    Widgets.Sound(12);
+                    Widgets.Sound(SoundID.MenuTick);
                     break;  // The remaining slots shifted down
                 }
             }
@@ -144,7 +144,7 @@ public sealed class BuffBrowser : GridBrowser {
         Widgets.Tooltip = builder.ToString();
         if (Widgets.Click) {
             PlayerFeatures.AddBuff(type);
-            Widgets.Sound(12);
+            Widgets.Sound(SoundID.MenuTick);
         }
     }
 }

@@ -34,6 +34,6 @@ public sealed class ItemBrowser : ItemGrid
         int stack = Widgets.Shift ? 1 : ContentSamples.ItemsByType.TryGetValue(type, out var sample) ? sample.maxStack : 1;
         Player player = Main.LocalPlayer;
         player.QuickSpawnItem(player.GetSource_GiftOrReward(), type, stack);
-        Widgets.Sound(12);
+        Widgets.Sound(SoundID.MenuTick);
     }
 }

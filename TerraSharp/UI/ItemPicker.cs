@@ -58,6 +58,6 @@ public sealed class ItemPicker : ItemGrid
 
         // Runs after either an add or a remove.
         Index.Refresh();
-        Widgets.Sound(12);
+        Widgets.Sound(SoundID.MenuTick);
     }
 }

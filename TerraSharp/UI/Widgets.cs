@@ -16,6 +16,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Terraria;
 using Terraria.Audio;
+using Terraria.ID;
 using HookRegistry = TerraSharp.Patches.HookRegistry;
 
 namespace TerraSharp.UI
@@ -44,9 +45,6 @@ namespace TerraSharp.UI
         /// Slightly dims and fades slot textures so they sit behind whatever is drawn in the cell.
         /// </summary>
         private static readonly Color SlotTint = Color.White * 0.86f;
-
-        /// <summary>Legacy sound id of the menu tick.</summary>
-        private const int MenuTick = 12;
 
         /// <summary>
         /// Must be assigned and inside Begin before any widget draws; every draw call here goes
@@ -371,7 +369,7 @@ namespace TerraSharp.UI
             // Drawn before the click test, so the frame that clicks already shows the hover look.
             if (hot && Click)
             {
-                Sound(MenuTick);
+                Sound(SoundID.MenuTick);
                 return true;
             }
             return false;
@@ -388,7 +386,7 @@ namespace TerraSharp.UI
             if (hot && Click)
             {
                 value = !value;
-                Sound(MenuTick);
+                Sound(SoundID.MenuTick);
             }
 
             // Hover yellow takes priority over the on green.
@@ -491,7 +489,7 @@ namespace TerraSharp.UI
                 // Clears the game's pending text input so keys typed before focusing do not land
                 // in the field.
                 Main.clrInput();
-                Sound(MenuTick);
+                Sound(SoundID.MenuTick);
             }
 
             Panel(bounds, focused ? ButtonHot : InnerBg, focused ? Yellow : Color.Black);
@@ -528,7 +526,7 @@ namespace TerraSharp.UI
                 if (clearHot && Click)
                 {
                     field.Text = "";
-                    Sound(MenuTick);
+                    Sound(SoundID.MenuTick);
                 }
             }
         }
@@ -575,7 +573,7 @@ namespace TerraSharp.UI
             if (rowHot && RightClick)
             {
                 value = fallback;
-                Sound(MenuTick);
+                Sound(SoundID.MenuTick);
             }
             return value;
         }
