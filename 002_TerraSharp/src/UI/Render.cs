@@ -104,19 +104,19 @@ public static class Render
     {
         // Each arm is a quarter of the box side, never under 4: a 40px wide box gets 10px arms, a
         // 12px one gets 4.
-        float h = Math.Max(4f, (bottomRight.X - topLeft.X) / 4f);
-        float v = Math.Max(4f, (bottomRight.Y - topLeft.Y) / 4f);
+        float runX = Math.Max(4f, (bottomRight.X - topLeft.X) / 4f);
+        float runY = Math.Max(4f, (bottomRight.Y - topLeft.Y) / 4f);
         Vector2 topRight = new Vector2(bottomRight.X, topLeft.Y);
         Vector2 bottomLeft = new Vector2(topLeft.X, bottomRight.Y);
 
-        Line(spriteBatch, topLeft, topLeft + new Vector2(h, 0f), color, thickness);
-        Line(spriteBatch, topLeft, topLeft + new Vector2(0f, v), color, thickness);
-        Line(spriteBatch, topRight, topRight - new Vector2(h, 0f), color, thickness);
-        Line(spriteBatch, topRight, topRight + new Vector2(0f, v), color, thickness);
-        Line(spriteBatch, bottomLeft, bottomLeft + new Vector2(h, 0f), color, thickness);
-        Line(spriteBatch, bottomLeft, bottomLeft - new Vector2(0f, v), color, thickness);
-        Line(spriteBatch, bottomRight, bottomRight - new Vector2(h, 0f), color, thickness);
-        Line(spriteBatch, bottomRight, bottomRight - new Vector2(0f, v), color, thickness);
+        Line(spriteBatch, topLeft, topLeft + new Vector2(runX, 0f), color, thickness);
+        Line(spriteBatch, topLeft, topLeft + new Vector2(0f, runY), color, thickness);
+        Line(spriteBatch, topRight, topRight - new Vector2(runX, 0f), color, thickness);
+        Line(spriteBatch, topRight, topRight + new Vector2(0f, runY), color, thickness);
+        Line(spriteBatch, bottomLeft, bottomLeft + new Vector2(runX, 0f), color, thickness);
+        Line(spriteBatch, bottomLeft, bottomLeft - new Vector2(0f, runY), color, thickness);
+        Line(spriteBatch, bottomRight, bottomRight - new Vector2(runX, 0f), color, thickness);
+        Line(spriteBatch, bottomRight, bottomRight - new Vector2(0f, runY), color, thickness);
     }
 
     public static void TextCenteredAt(SpriteBatch spriteBatch, string text, float centerX, float y,
