@@ -1,8 +1,8 @@
 /*
- * Tests of the combat helpers, the world overlay and the chest finder (issue 7): the shot preview
- * traces paths from the player toward the cursor and follows it without shooting; auto dodge steps
- * away from a slime or a projectile about to touch; magic bullets turn the player's arrows toward
- * the slime nearest the cursor; the chest finder marks the chests holding a listed item; and
+ * Tests of the combat helpers, the world overlay and the chest finder: the shot preview traces
+ * paths from the player toward the cursor and follows it without shooting; auto dodge steps away
+ * from a slime or a projectile about to touch; magic bullets turn the player's arrows toward the
+ * slime nearest the cursor; the chest finder marks the chests holding a listed item; and
  * Ballistics stops learning from a steered flight.
  */
 using Microsoft.Xna.Framework;

@@ -1,5 +1,5 @@
 /*
- * Tests of issue 4's jobs through Plugin.Load() and the stand-in's loop: load, the per-tick and
+ * Tests of the hooks through Plugin.Load() and the stand-in's loop: load, the per-tick and
  * per-player hooks, damage number colours, the shoot detour and auto recast, the windows layer and
  * its click blocking, hotkeys, unload and reload (also through the published AppDomain callback),
  * and HookRegistry.Method on a missing name.

@@ -1,12 +1,11 @@
 /*
- * Tests of the main menu (issue 5) and the item windows (issue 6), driven with the mouse of the
- * test display: a click on a toggle row flips its setting, also while gravity is reversed, and a
- * fresh load's clip lets every row be hit; dragging a number's bar keeps it within its range and a
- * right-click puts the default back; an action button runs its action in a world and is disabled on
- * the title screen; a window button opens its window; a slot click in the item browser gives the
- * player a full stack (one with Shift); Max Stack and Duplicate in the editor change the inventory,
- * and Duplicate does nothing when it is full; a picker click adds and then removes a type from its
- * set.
+ * Tests of the main menu and the item windows, driven with the mouse of the test display: a click
+ * on a toggle row flips its setting, also while gravity is reversed, and a fresh load's clip lets
+ * every row be hit; dragging a number's bar keeps it within its range and a right-click puts the
+ * default back; an action button runs its action in a world and is disabled on the title screen; a
+ * window button opens its window; a slot click in the item browser gives the player a full stack
+ * (one with Shift); Max Stack and Duplicate in the editor change the inventory, and Duplicate does
+ * nothing when it is full; a picker click adds and then removes a type from its set.
  */
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

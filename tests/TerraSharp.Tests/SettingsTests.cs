@@ -1,7 +1,7 @@
 /*
- * Tests of issue 2's own classes: Settings' Flush and Load round trip (toggles, numbers, the item
- * lists the pickers hold, waypoints of two worlds, a learned flight model, window positions,
- * hotkeys) and its missing, broken and null-holding files; TileCollision.Sweep; Guard.Run.
+ * Tests of Settings' Flush and Load round trip (toggles, numbers, the item lists the pickers
+ * hold, waypoints of two worlds, a learned flight model, window positions, hotkeys) and its
+ * missing, broken and null-holding files; TileCollision.Sweep; Guard.Run.
  */
 using System.Reflection;
 using Microsoft.Xna.Framework;
